@@ -62,7 +62,7 @@ namespace EvraLor
                 Setters =
                 {
                     new Setter { Property = Label.TextColorProperty, Value = Xamarin.Forms.Color.LightGray},
-                    new Setter { Property = VerticalOptionsProperty, Value = LayoutOptions.Center },
+                    new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center },
                     new Setter { Property = Label.FontSizeProperty, Value = 9 },
                     new Setter { Property = Label.FontFamilyProperty, Value = Application.Current.Resources["FontawesomeSolid"] },
                 }
@@ -76,7 +76,7 @@ namespace EvraLor
                 Setters =
                 {
                     new Setter { Property = Button.TextColorProperty, Value = Xamarin.Forms.Color.Gray},
-                    new Setter { Property = VerticalOptionsProperty, Value = LayoutOptions.Center },
+                    new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center },
                     new Setter { Property = Button.FontSizeProperty, Value = 9 },
                     new Setter { Property = Button.FontFamilyProperty, Value = Application.Current.Resources["FontawesomeSolid"] },
                 }

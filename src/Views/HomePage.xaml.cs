@@ -8,7 +8,7 @@ namespace EvraLor.Views
     using Xamarin.Forms.Xaml;
 
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class HomePage : TabbedPage
+    public partial class HomePage : Xamarin.Forms.TabbedPage
     {
         public HomePage()
         {

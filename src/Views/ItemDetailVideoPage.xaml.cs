@@ -1,7 +1,6 @@
 using EvraLor.Helpers;
 using EvraLor.Models;
 using FontAwesome;
-using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using Smule;
 using System;

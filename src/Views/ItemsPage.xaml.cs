@@ -59,7 +59,7 @@ namespace EvraLor.Views
                     }
                     else
                     {
-                        await DisplayAlert(string.Empty, Resources.AppResources.PlaySongFromSmule, Resources.AppResources.OK);
+                        await DisplayAlert(string.Empty, EvraLor.Resources.AppResources.PlaySongFromSmule, EvraLor.Resources.AppResources.OK);
 
                         await PopupNavigation.Instance.PopAsync(true);
 
@@ -161,7 +161,7 @@ namespace EvraLor.Views
             }
             else
             {
-                await DisplayAlert(string.Empty, Resources.AppResources.PlaySongFromSmule, Resources.AppResources.OK);
+                await DisplayAlert(string.Empty, EvraLor.Resources.AppResources.PlaySongFromSmule, EvraLor.Resources.AppResources.OK);
 
                 await PopupNavigation.Instance.PopAsync(true);
 
@@ -184,7 +184,7 @@ namespace EvraLor.Views
             // fetched again.
             if (label.Text == "\uf058")
             {
-                bool answer = await DisplayAlert(Resources.AppResources.Confirmation, Resources.AppResources.DoYouWantToReDownloadThis, Resources.AppResources.Yes, Resources.AppResources.No);
+                bool answer = await DisplayAlert(EvraLor.Resources.AppResources.Confirmation, EvraLor.Resources.AppResources.DoYouWantToReDownloadThis, EvraLor.Resources.AppResources.Yes, EvraLor.Resources.AppResources.No);
 
                 if (answer)
                 {
@@ -201,7 +201,7 @@ namespace EvraLor.Views
                 // once rather than on every later download.
                 if (Helpers.Settings.IsTrialOver && Helpers.Settings.CountDownload == 10)
                 {
-                    await DisplayAlert(string.Empty, Resources.AppResources.TrialPeriodIsOver, Resources.AppResources.OK);
+                    await DisplayAlert(string.Empty, EvraLor.Resources.AppResources.TrialPeriodIsOver, EvraLor.Resources.AppResources.OK);
                 }
 
                 // The label is disabled and switched to a progress glyph so a second tap cannot
@@ -218,15 +218,15 @@ namespace EvraLor.Views
 
                 if (!string.IsNullOrEmpty(message))
                 {
-                    if (message == Resources.AppResources.PlaySongFromSmule)
+                    if (message == EvraLor.Resources.AppResources.PlaySongFromSmule)
                     {
-                        await DisplayAlert(Resources.AppResources.Error, Resources.AppResources.PlaySongFromSmule, Resources.AppResources.OK);
+                        await DisplayAlert(EvraLor.Resources.AppResources.Error, EvraLor.Resources.AppResources.PlaySongFromSmule, EvraLor.Resources.AppResources.OK);
 
                         await dataStore.OpenBrowserWebUrl(webUrl);
                     }
                     else
                     {
-                        await DisplayAlert(Resources.AppResources.Error, message, Resources.AppResources.OK);
+                        await DisplayAlert(EvraLor.Resources.AppResources.Error, message, EvraLor.Resources.AppResources.OK);
                     }
                 }
                 else

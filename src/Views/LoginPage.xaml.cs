@@ -84,7 +84,7 @@ namespace EvraLor.Views
                 // current thread, so later resource reads and formatting all use the chosen
                 // language.
                 System.Globalization.CultureInfo info = new System.Globalization.CultureInfo(selectedLang.ShortName);
-                Resources.AppResources.Culture = info;
+                EvraLor.Resources.AppResources.Culture = info;
                 CrossMultilingual.Current.CurrentCultureInfo = info;
 
                 System.Threading.Thread.CurrentThread.CurrentCulture = info;
@@ -92,11 +92,11 @@ namespace EvraLor.Views
 
                 // The button captions are reassigned here so they show text in the newly chosen
                 // culture.
-                btnSignInAsGuest.Text = Resources.AppResources.Trial;
+                btnSignInAsGuest.Text = EvraLor.Resources.AppResources.Trial;
 
-                btnSignInWithGoogle.Text = Resources.AppResources.SignInWithGoogle;
-                btnSignInWithFacebook.Text = Resources.AppResources.SignInWithFacebook;
-                btnSignInWithEmailAndPassword.Text = Resources.AppResources.SignInWithEmailAndPassword;
+                btnSignInWithGoogle.Text = EvraLor.Resources.AppResources.SignInWithGoogle;
+                btnSignInWithFacebook.Text = EvraLor.Resources.AppResources.SignInWithFacebook;
+                btnSignInWithEmailAndPassword.Text = EvraLor.Resources.AppResources.SignInWithEmailAndPassword;
             }
             catch (Exception ex)
             {
@@ -124,7 +124,7 @@ namespace EvraLor.Views
             {
                 System.Globalization.CultureInfo info = new System.Globalization.CultureInfo(selectedLang);
 
-                Resources.AppResources.Culture = info;
+                EvraLor.Resources.AppResources.Culture = info;
                 CrossMultilingual.Current.CurrentCultureInfo = info;
 
                 System.Threading.Thread.CurrentThread.CurrentCulture = info;

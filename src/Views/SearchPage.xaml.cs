@@ -10,7 +10,6 @@ using MediaManager;
 using Rg.Plugins.Popup.Services;
 using Plugin.StoreReview;
 using System.Net;
-using EvraLor.Services.BL;
 
 namespace EvraLor.Views
 {
