@@ -344,7 +344,7 @@ public class Phone
             AlertArguments alert;
             lock (alerts) alert = alerts.LastOrDefault();
             if (alert != null)
-                screen.AppendLine($"--- alert: {alert.Title} ---\n  {alert.Message}\n  [{alert.Accept}]" + (alert.Cancel == null ? "" : $"  [{alert.Cancel}]"));
+                screen.AppendLine($"--- alert: {alert.Title} ---\n  {alert.Message}\n  " + (alert.Accept == null ? "" : $"[{alert.Accept}]  ") + $"[{alert.Cancel}]");
         });
         return screen.ToString().TrimEnd();
     }
@@ -391,7 +391,7 @@ public class Phone
             case VideoView video:
                 yield return $"(player: {video.Source})";
                 break;
-            case Image image when image.Source is UriImageSource picture:
+            case Image image when image.Source is UriImageSource picture && image.Parent?.Parent?.Parent is not ViewCell:
                 yield return $"(picture {picture.Uri})";
                 break;
             case ActivityIndicator:

@@ -111,7 +111,7 @@ class PlatformServices : IPlatformServices
 
     public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
 
-    public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+    public IIsolatedStorageFile GetUserStoreForApplication() => new CacheFolder();
 
     public void OpenUriAction(Uri uri) => Console.WriteLine("[browser] " + uri);
 
@@ -143,6 +143,28 @@ class PlatformServices : IPlatformServices
 
         protected override void DisableTimer() => timer?.Dispose();
     }
+}
+
+/// <summary>The app's own storage, where Xamarin.Forms caches downloaded images.</summary>
+class CacheFolder : IIsolatedStorageFile
+{
+    static string Full(string path) => Path.Combine(PhoneDownloader.Storage, "cache", path);
+
+    public Task CreateDirectoryAsync(string path)
+    {
+        Directory.CreateDirectory(Full(path));
+        return Task.CompletedTask;
+    }
+
+    public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+    public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+    public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult((DateTimeOffset)File.GetLastWriteTimeUtc(Full(path)));
+
+    public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(File.Open(Full(path), mode, access));
+
+    public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(File.Open(Full(path), mode, access, share));
 }
 
 class PhoneScreen : DeviceInfo
