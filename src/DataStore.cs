@@ -1156,7 +1156,6 @@ namespace EvraLor
 
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
-                    response.Close();
                     return (response.StatusCode == HttpStatusCode.OK);
                 }
             }
