@@ -11,8 +11,8 @@ namespace OAuthNativeFlow
         public static string GoogleAuthorizeUrl = "https://accounts.google.com/o/oauth2/auth";
         public static string GoogleAccessTokenUrl = "https://www.googleapis.com/oauth2/v4/token";
         public static string GoogleUserInfoUrl = "https://www.googleapis.com/oauth2/v2/userinfo";
-        public static string GoogleiOSRedirectUrl = "com.googleusercontent.apps.YOUR_GOOGLE_IOS_CLIENT_ID:/oauth2redirect";
-        public static string GoogleAndroidRedirectUrl = "com.googleusercontent.apps.YOUR_GOOGLE_ANDROID_CLIENT_ID:/oauth2redirect";
+        public static string GoogleiOSRedirectUrl = "com.googleusercontent.apps.your-google-ios-client-id:/oauth2redirect";
+        public static string GoogleAndroidRedirectUrl = "com.googleusercontent.apps.your-google-android-client-id:/oauth2redirect";
 
         // Facebook: https://developers.facebook.com
         public static string FacebookiOSClientId = "YOUR_FACEBOOK_APP_ID";

@@ -111,7 +111,10 @@ public class Phone
         if (verb == "wait")
             Thread.Sleep(TimeSpan.FromSeconds(double.TryParse(argument, out var seconds) ? seconds : 1));
         else if (verb is not ("show" or ""))
-            main.Invoke(() => said = Run(verb, argument));
+        {
+            try { main.Invoke(() => said = Run(verb, argument)); }
+            catch (Exception ex) { said = "the app crashed: " + ex.Message; }
+        }
         Settle();
         if (said != null)
             Console.WriteLine("(" + said + ")");
