@@ -97,6 +97,7 @@ namespace EvraLor.Views
                 btnSignInWithGoogle.Text = EvraLor.Resources.AppResources.SignInWithGoogle;
                 btnSignInWithFacebook.Text = EvraLor.Resources.AppResources.SignInWithFacebook;
                 btnSignInWithEmailAndPassword.Text = EvraLor.Resources.AppResources.SignInWithEmailAndPassword;
+                btnRegister.Text = EvraLor.Resources.AppResources.Register;
             }
             catch (Exception ex)
             {

@@ -32,6 +32,7 @@ public class Phone
     readonly HashSet<Page> shown = new();
     readonly List<AlertArguments> alerts = new();
     readonly StringBuilder transcript = new();
+    int idleWorkers;
     App app;
 
     public Phone(string dataDir)
@@ -70,6 +71,7 @@ public class Phone
             stored["ShareURL"] = sharedLink;
             settings.Write(stored);
         }
+        idleWorkers = BusyWorkers();
         main.Invoke(() =>
         {
             lock (alerts) alerts.Clear();
@@ -91,15 +93,29 @@ public class Phone
     {
         var end = DateTime.UtcNow.AddSeconds(maxSeconds);
         var quietSince = DateTime.UtcNow;
+        var activeAt = DateTime.UtcNow;
         while (DateTime.UtcNow < end)
         {
             Thread.Sleep(50);
             var now = DateTime.UtcNow;
-            if (!main.Idle || Web.Network.InFlight > 0 || now - main.LastActive < TimeSpan.FromMilliseconds(400))
+            var working = !main.Idle || Web.Network.InFlight > 0 || now - main.LastActive < TimeSpan.FromMilliseconds(400);
+            if (working)
+                activeAt = now;
+            // Background tasks with no request out (tagging, say) count for a while, not forever:
+            // other threads of the process may be busy too.
+            if (working || (BusyWorkers() > idleWorkers && now - activeAt < TimeSpan.FromSeconds(10)))
                 quietSince = now;
             else if (now - quietSince > TimeSpan.FromMilliseconds(400))
                 return;
         }
+    }
+
+    /// <summary>Thread-pool threads at work.</summary>
+    static int BusyWorkers()
+    {
+        ThreadPool.GetMaxThreads(out var max, out _);
+        ThreadPool.GetAvailableThreads(out var available, out _);
+        return max - available;
     }
 
     /// <summary>Runs one typed command, waits for the app to settle and gives the screen.</summary>
@@ -108,6 +124,7 @@ public class Phone
         var verb = command.Trim().Split(' ', 2)[0].ToLowerInvariant();
         var argument = command.Trim().Length > verb.Length ? command.Trim().Substring(verb.Length).Trim() : "";
         string said = null;
+        idleWorkers = BusyWorkers();
         if (verb == "wait")
             Thread.Sleep(TimeSpan.FromSeconds(double.TryParse(argument, out var seconds) ? seconds : 1));
         else if (verb is not ("show" or ""))

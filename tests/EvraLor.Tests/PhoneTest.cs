@@ -1,0 +1,78 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Device;
+using Plugin.LatestVersion;
+using Rg.Plugins.Popup.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvraLor.Tests;
+
+/// <summary>
+/// Drives the app through the phone stand-in as a person would: one phone and one network stand-in
+/// for the run, and each test on a phone with no settings or files and a back end with no customers.
+/// </summary>
+public abstract class PhoneTest
+{
+    protected static readonly string DataDir = Path.Combine(Path.GetTempPath(), "evralor-tests");
+    protected static readonly Phone Phone = Boot();
+
+    static Phone Boot()
+    {
+        Web.Network.Start(new Uri(Environment.GetEnvironmentVariable("HTTPS_PROXY")).Port,
+            Environment.GetEnvironmentVariable("SSL_CERT_FILE"), Path.Combine(DataDir, "web"));
+        return new Phone(DataDir);
+    }
+
+    protected PhoneTest()
+    {
+        Phone.Settle();
+        foreach (var file in new[] { "settings.json", "web/customers.json", "web/downloads.json", "web/outbox.json" })
+            File.Delete(Path.Combine(DataDir, file));
+        if (Directory.Exists(Storage))
+            Directory.Delete(Storage, true);
+        CrossLatestVersion.Current.StoreVersion = null;
+        while (PopupNavigation.Instance.PopupStack.Count > 0)
+            PopupNavigation.Instance.PopAsync();
+    }
+
+    protected static string Storage => Path.Combine(DataDir, "storage");
+
+    /// <summary>Starts the app, with these settings already stored on the phone.</summary>
+    protected static string Start(object settings = null, string sharedLink = null)
+    {
+        if (settings != null)
+            File.WriteAllText(Path.Combine(DataDir, "settings.json"), JsonSerializer.Serialize(settings));
+        Phone.Start(sharedLink);
+        return Phone.Screen();
+    }
+
+    /// <summary>Starts the app as a registered user who follows this account.</summary>
+    protected static string SignedIn(string smuleId = "melody_rose", int downloads = 0, bool trial = false) => Start(new
+    {
+        Email = trial ? "trial@guest.example" : "singer@mail.example",
+        MainSmuleID = smuleId,
+        SmuleID = smuleId,
+        SettingsConvertSongToMp3 = true,
+        CountDownload = downloads,
+        IsTrial = trial,
+    });
+
+    protected static string Do(params string[] commands)
+    {
+        var screen = "";
+        foreach (var command in commands)
+            screen = Phone.Do(command);
+        return screen;
+    }
+
+    /// <summary>The code in the last mail the back end sent.</summary>
+    protected static string MailedCode() =>
+        (string)JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "web", "outbox.json"))).AsArray().Last()["RegistrationCode"];
+
+    protected static JsonNode Customer(string email) =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "web", "customers.json")))[email];
+
+    protected static JsonNode StoredSettings() => JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "settings.json")));
+}
