@@ -101,9 +101,11 @@ public class Phone
             var working = !main.Idle || Web.Network.InFlight > 0 || now - main.LastActive < TimeSpan.FromMilliseconds(400);
             if (working)
                 activeAt = now;
-            // Background tasks with no request out (tagging, say) count for a while, not forever:
-            // other threads of the process may be busy too.
-            if (working || (BusyWorkers() > idleWorkers && now - activeAt < TimeSpan.FromSeconds(10)))
+            // Background tasks with no request out (tagging, say) keep thread-pool threads busy; they
+            // count for a few seconds, not forever, as other threads of the process may be busy too.
+            var busy = BusyWorkers();
+            idleWorkers = Math.Min(idleWorkers, busy);
+            if (working || (busy > idleWorkers && now - activeAt < TimeSpan.FromSeconds(3)))
                 quietSince = now;
             else if (now - quietSince > TimeSpan.FromMilliseconds(400))
                 return;
@@ -162,6 +164,8 @@ public class Phone
                 var picker = Find(choice[0]).OfType<Picker>().FirstOrDefault();
                 if (picker == null || choice.Length < 2) return "usage: pick <picker> <choice>";
                 var index = picker.Items.ToList().FindIndex(i => Matches(i, choice[1]));
+                if (index < 0)
+                    index = picker.Items.ToList().FindIndex(i => i.Contains(choice[1], StringComparison.OrdinalIgnoreCase));
                 if (index < 0) return "no choice " + choice[1];
                 picker.SelectedIndex = index;
                 return null;
@@ -270,6 +274,12 @@ public class Phone
     string Row(string verb, string argument)
     {
         var list = Elements(TopPage()).OfType<ListView>().FirstOrDefault();
+        var pageMark = Elements(TopPage()).OfType<Label>().LastOrDefault(l => Text(l) == "⬇" && l.GestureRecognizers.Count > 0);
+        if (list == null && verb == "download" && pageMark != null)
+        {
+            pageMark.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(pageMark);
+            return null;
+        }
         var items = Items(list);
         if (!int.TryParse(argument, out var number) || number < 1 || number > items.Count) return "no row " + argument;
         var cell = list.TemplatedItems[number - 1];
@@ -411,7 +421,7 @@ public class Phone
             case VideoView video:
                 yield return $"(player: {video.Source})";
                 break;
-            case Image image when image.Source is UriImageSource picture && image.Parent?.Parent?.Parent is not ViewCell:
+            case Image image when image.Source is UriImageSource picture && !InRow(image):
                 yield return $"(picture {picture.Uri})";
                 break;
             case ActivityIndicator:
@@ -429,6 +439,8 @@ public class Phone
                 break;
         }
     }
+
+    static bool InRow(Element element) => element.Parent != null && (element.Parent is ViewCell || InRow(element.Parent));
 
     static List<object> Items(ListView list) => list?.ItemsSource?.Cast<object>().ToList() ?? new List<object>();
 

@@ -67,6 +67,10 @@ public abstract class PhoneTest
         return screen;
     }
 
+    /// <summary>Row n of the list on the screen.</summary>
+    protected static string Row(string screen, int n) =>
+        screen.Split('\n').First(l => l.TrimStart().StartsWith(n + ". ")).Trim();
+
     /// <summary>The code in the last mail the back end sent.</summary>
     protected static string MailedCode() =>
         (string)JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "web", "outbox.json"))).AsArray().Last()["RegistrationCode"];
