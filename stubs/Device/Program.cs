@@ -12,7 +12,6 @@ if (string.IsNullOrEmpty(proxy) || string.IsNullOrEmpty(caFile))
 }
 var dataDir = Environment.GetEnvironmentVariable("PHONE_DATA") ?? Path.Combine(Environment.CurrentDirectory, ".phone");
 Web.Network.Start(new Uri(proxy).Port, caFile, Path.Combine(dataDir, "web"));
-if (Environment.GetEnvironmentVariable("PHONE_DEBUG") != null) AppDomain.CurrentDomain.FirstChanceException += (s, e) => Console.Error.WriteLine("[first chance] " + e.Exception.GetType().Name + ": " + e.Exception.Message + " @ " + e.Exception.StackTrace?.Split("\n").FirstOrDefault());
 var phone = new Phone(dataDir);
 phone.Start(args.FirstOrDefault());
 phone.Do("show");

@@ -57,7 +57,7 @@ public class PlayAndDownloadTests : PhoneTest
     [Fact]
     public void PreviewPageShowsPerformersLyricsAndSwitchesAccount()
     {
-        Start(new { Email = "singer@mail.example", MainSmuleID = "melody_rose", SmuleID = "melody_rose", SettingsShowPreviewPage = true });
+        Start(new { Email = "singer@mail.example", MainSmuleID = "melody_rose", SmuleID = "melody_rose", SettingsShowPreviewPage = true, SettingsConvertSongToMp3 = true });
         var preview = Do("open 1");
         Assert.Contains("=== Silver Tide ===", preview);
         Assert.Contains("(player: https://media.smule.com/610052.m4a)", preview);
