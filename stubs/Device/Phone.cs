@@ -28,6 +28,7 @@ public class Phone
     };
 
     readonly MainThread main = new();
+    readonly Requests requests = new();
     readonly SettingsFile settings;
     readonly HashSet<Page> shown = new();
     readonly List<AlertArguments> alerts = new();
@@ -98,7 +99,7 @@ public class Phone
         {
             Thread.Sleep(50);
             var now = DateTime.UtcNow;
-            var working = !main.Idle || Web.Network.InFlight > 0 || now - main.LastActive < TimeSpan.FromMilliseconds(400);
+            var working = !main.Idle || Web.Network.InFlight > 0 || Requests.Open > 0 || now - main.LastActive < TimeSpan.FromMilliseconds(400);
             if (working)
                 activeAt = now;
             // Background tasks with no request out (tagging, say) keep thread-pool threads busy; they
@@ -489,6 +490,28 @@ public class Phone
         foreach (var child in ((IElementController)root).LogicalChildren)
             foreach (var element in Elements(child))
                 yield return element;
+    }
+
+    /// <summary>Counts the app's HTTP requests from their start (before the proxy and TLS) to their end.</summary>
+    class Requests : System.Diagnostics.Tracing.EventListener
+    {
+        static int open;
+
+        public static int Open => Volatile.Read(ref open);
+
+        protected override void OnEventSourceCreated(System.Diagnostics.Tracing.EventSource source)
+        {
+            if (source.Name == "System.Net.Http")
+                EnableEvents(source, System.Diagnostics.Tracing.EventLevel.Informational);
+        }
+
+        protected override void OnEventWritten(System.Diagnostics.Tracing.EventWrittenEventArgs e)
+        {
+            if (e.EventName == "RequestStart")
+                Interlocked.Increment(ref open);
+            else if (e.EventName == "RequestStop")
+                Interlocked.Decrement(ref open);
+        }
     }
 
     class Tee : TextWriter
