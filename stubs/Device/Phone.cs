@@ -39,7 +39,6 @@ public class Phone
     public Phone(string dataDir)
     {
         Directory.CreateDirectory(dataDir);
-        DataDir = dataDir;
         Console.SetOut(TextWriter.Synchronized(new Tee(Console.Out, transcript)));
         settings = new SettingsFile(Path.Combine(dataDir, "settings.json"));
         PhoneDownloader.Storage = Path.Combine(dataDir, "storage");
@@ -54,8 +53,6 @@ public class Phone
         });
         main.AfterEach = Sync;
     }
-
-    public string DataDir { get; }
 
     /// <summary>All the console has shown so far.</summary>
     public string Transcript

@@ -15,7 +15,6 @@ namespace Xamarin.Auth
 
     public class Account
     {
-        public string Username { get; set; }
         public Dictionary<string, string> Properties { get; } = new Dictionary<string, string>();
     }
 
@@ -152,7 +151,7 @@ namespace Xamarin.Auth.Presenters
                     authenticator.OnError("The provider gave no token.");
                     return;
                 }
-                var account = new Account { Username = email };
+                var account = new Account();
                 foreach (var value in values)
                     account.Properties[value.Key] = value.Value;
                 authenticator.OnSucceeded(account);

@@ -289,7 +289,6 @@ public class Site
             ("m4a", ".m4a") => "song.m4a",
             ("mp4", ".mp4") => "video.mp4",
             ("m3u8", "_360_video.ts") => "video.ts",
-            ("m3u8", "_video.m3u8") => "video.m3u8",
             _ => null,
         };
         return sample == null ? null : Path.Combine(mediaDir, sample);
@@ -324,6 +323,5 @@ public class Site
             if (ffmpeg.ExitCode == 0)
                 File.Move(target + ".part", target);
         }
-        File.WriteAllText(Path.Combine(mediaDir, "video.m3u8"), "#EXTM3U\n#EXT-X-TARGETDURATION:2\n#EXTINF:2.0,\nvideo_360_video.ts\n#EXT-X-ENDLIST\n");
     }
 }
