@@ -2,6 +2,7 @@
 // lifecycle, and does a renderer's part: every page it shows is platform-enabled and gets Appearing and
 // Disappearing. It draws nothing: the screen is printed as text, and typed commands stand in for touch.
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
 using EvraLor;
@@ -28,12 +29,11 @@ public class Phone
     };
 
     readonly MainThread main = new();
-    readonly Requests requests = new();
+    readonly Work work = new();
     readonly SettingsFile settings;
     readonly HashSet<Page> shown = new();
     readonly List<AlertArguments> alerts = new();
     readonly StringBuilder transcript = new();
-    int idleWorkers;
     App app;
 
     public Phone(string dataDir)
@@ -69,7 +69,6 @@ public class Phone
             stored["ShareURL"] = sharedLink;
             settings.Write(stored);
         }
-        idleWorkers = BusyWorkers();
         main.Invoke(() =>
         {
             lock (alerts) alerts.Clear();
@@ -86,36 +85,20 @@ public class Phone
         Settle();
     }
 
-    /// <summary>Waits until the app is quiet: the main thread idle and no request in flight for a while.</summary>
+    /// <summary>Waits until the app is quiet: the main thread idle and no request or task of the app's running for a while.</summary>
     public void Settle(double maxSeconds = 120)
     {
         var end = DateTime.UtcNow.AddSeconds(maxSeconds);
         var quietSince = DateTime.UtcNow;
-        var activeAt = DateTime.UtcNow;
         while (DateTime.UtcNow < end)
         {
             Thread.Sleep(50);
             var now = DateTime.UtcNow;
-            var working = !main.Idle || Web.Network.InFlight > 0 || Requests.Open > 0 || now - main.LastActive < TimeSpan.FromMilliseconds(400);
-            if (working)
-                activeAt = now;
-            // Background tasks with no request out (tagging, say) keep thread-pool threads busy; they
-            // count for a few seconds, not forever, as other threads of the process may be busy too.
-            var busy = BusyWorkers();
-            idleWorkers = Math.Min(idleWorkers, busy);
-            if (working || (busy > idleWorkers && now - activeAt < TimeSpan.FromSeconds(3)))
+            if (!main.Idle || Web.Network.InFlight > 0 || Work.Requests > 0 || Work.Tasks > 0 || now - main.LastActive < TimeSpan.FromMilliseconds(400))
                 quietSince = now;
             else if (now - quietSince > TimeSpan.FromMilliseconds(400))
                 return;
         }
-    }
-
-    /// <summary>Thread-pool threads at work.</summary>
-    static int BusyWorkers()
-    {
-        ThreadPool.GetMaxThreads(out var max, out _);
-        ThreadPool.GetAvailableThreads(out var available, out _);
-        return max - available;
     }
 
     /// <summary>Runs one typed command, waits for the app to settle and gives the screen.</summary>
@@ -124,7 +107,6 @@ public class Phone
         var verb = command.Trim().Split(' ', 2)[0].ToLowerInvariant();
         var argument = command.Trim().Length > verb.Length ? command.Trim().Substring(verb.Length).Trim() : "";
         string said = null;
-        idleWorkers = BusyWorkers();
         if (verb == "wait")
             Thread.Sleep(TimeSpan.FromSeconds(double.TryParse(argument, out var seconds) ? seconds : 1));
         else if (verb is not ("show" or ""))
@@ -489,25 +471,39 @@ public class Phone
                 yield return element;
     }
 
-    /// <summary>Counts the app's HTTP requests from their start (before the proxy and TLS) to their end.</summary>
-    class Requests : System.Diagnostics.Tracing.EventListener
+    /// <summary>
+    /// Counts the app's HTTP requests from their start (before the proxy and TLS) to their end, and the
+    /// tasks that work begun on the main thread starts (tagging, say), from their scheduling to their end.
+    /// </summary>
+    class Work : System.Diagnostics.Tracing.EventListener
     {
-        static int open;
+        static int requests;
+        static readonly ConcurrentDictionary<int, bool> tasks = new();
 
-        public static int Open => Volatile.Read(ref open);
+        public static int Requests => Volatile.Read(ref requests);
+
+        public static int Tasks => tasks.Count;
 
         protected override void OnEventSourceCreated(System.Diagnostics.Tracing.EventSource source)
         {
             if (source.Name == "System.Net.Http")
                 EnableEvents(source, System.Diagnostics.Tracing.EventLevel.Informational);
+            else if (source.Name == "System.Threading.Tasks.TplEventSource")
+                // Keywords Tasks (2) and TaskStops (0x40): TaskScheduled and TaskCompleted.
+                EnableEvents(source, System.Diagnostics.Tracing.EventLevel.Informational, (System.Diagnostics.Tracing.EventKeywords)0x42);
         }
 
         protected override void OnEventWritten(System.Diagnostics.Tracing.EventWrittenEventArgs e)
         {
             if (e.EventName == "RequestStart")
-                Interlocked.Increment(ref open);
+                Interlocked.Increment(ref requests);
             else if (e.EventName == "RequestStop")
-                Interlocked.Decrement(ref open);
+                Interlocked.Decrement(ref requests);
+            // Raised on the thread that schedules the task, so the flowing MainThread.Origin tells whose it is.
+            else if (e.EventName == "TaskScheduled" && MainThread.Origin.Value)
+                tasks[(int)e.Payload[e.PayloadNames.IndexOf("TaskID")]] = true;
+            else if (e.EventName == "TaskCompleted")
+                tasks.TryRemove((int)e.Payload[e.PayloadNames.IndexOf("TaskID")], out _);
         }
     }
 

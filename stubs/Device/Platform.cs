@@ -20,6 +20,9 @@ public class MainThread : SynchronizationContext
     readonly Thread thread;
     int busy;
 
+    /// <summary>Set in all work that begins on the main thread, as it flows on to tasks and awaits.</summary>
+    public static readonly AsyncLocal<bool> Origin = new();
+
     public MainThread()
     {
         thread = new Thread(Run) { IsBackground = true, Name = "main" };
@@ -63,6 +66,7 @@ public class MainThread : SynchronizationContext
     void Run()
     {
         SetSynchronizationContext(this);
+        Origin.Value = true;
         foreach (var action in queue.GetConsumingEnumerable())
         {
             Interlocked.Exchange(ref busy, 1);
