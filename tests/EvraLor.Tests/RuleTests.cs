@@ -32,9 +32,10 @@ public class RuleTests : PhoneTest
     [Fact]
     public async Task TaggingInMemoryFallsBackOnABadCover()
     {
-        Start();
+        SignedIn();
+        Do("download 1");
         var store = new DataStore();
-        var song = File.ReadAllBytes(Path.Combine(DataDir, "web", "media", "song-m4a.mp3"));
+        var song = File.ReadAllBytes(Path.Combine(Storage, "Download", "Silver Tide_610052.mp3"));
         var meta = new SongMetaData { songTitle = "Song", performers = "a + b", artist = "Artist", lyrics = "la la", coverData = File.ReadAllBytes(Path.Combine(DataDir, "web", "media", "red.jpg")) };
 
         var tagged = await store.SetMetaByURLMemory(song, "x.mp3", meta);
