@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
 

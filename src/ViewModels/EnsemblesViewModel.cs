@@ -1,6 +1,5 @@
 using EvraLor.Helpers;
 using EvraLor.Models;
-using EvraLor.Resources;
 using PropertyChanged;
 using System;
 using System.Collections.Generic;
@@ -21,7 +20,6 @@ namespace EvraLor.ViewModels
         private ObservableCollection<RecordingList> ensembles = new ObservableCollection<RecordingList>();
         private bool isBusy;
         private bool isWorking;
-        private string register;
         private ICommand onLoadMoreCommand;
         private ICommand refreshCommand;
 
@@ -29,7 +27,6 @@ namespace EvraLor.ViewModels
         public ObservableCollection<RecordingList> Ensembles { get => ensembles; set => ensembles = value; }
         public bool IsBusy { get => isBusy; set => isBusy = value; }
         public bool IsWorking { get => isWorking; set => isWorking = value; }
-        public string Register { get => register; set => register = value; }
         public ICommand OnLoadMoreCommand { get => onLoadMoreCommand; set => onLoadMoreCommand = value; }
         public ICommand RefreshCommand { get => refreshCommand; set => refreshCommand = value; }
 
@@ -42,8 +39,6 @@ namespace EvraLor.ViewModels
             Title = Settings.SmuleID;
 
             _EnsemblePage = 0;
-
-            Register = Settings.IsTrial ? AppResources.Register : string.Empty;
 
             OnLoadMoreCommand = new Command(async () =>
             {

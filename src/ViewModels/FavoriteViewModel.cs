@@ -17,7 +17,6 @@ namespace EvraLor.ViewModels
         public static int _FavoritePage = 0;
         public const int _FavoritePageSize = 25;
 
-        private string title;
         private ObservableCollection<RecordingList> favorites = new ObservableCollection<RecordingList>();
         private bool isBusy;
         private bool isWorking;
@@ -25,7 +24,6 @@ namespace EvraLor.ViewModels
         private ICommand onLoadMoreCommand;
         private ICommand refreshCommand;
 
-        public string Title { get => title; set => title = value; }
         public ObservableCollection<RecordingList> Favorites { get => favorites; set => favorites = value; }
         public bool IsBusy { get => isBusy; set => isBusy = value; }
         public bool IsWorking { get => isWorking; set => isWorking = value; }
@@ -38,8 +36,6 @@ namespace EvraLor.ViewModels
         public FavoriteViewModel()
         {
             DataStore dataStore = new DataStore();
-
-            Title = AppResources.Favorite;
 
             _FavoritePage = 0;
 

@@ -29,7 +29,6 @@ public class Phone
     };
 
     readonly MainThread main = new();
-    readonly Work work = new();
     readonly SettingsFile settings;
     readonly HashSet<Page> shown = new();
     readonly List<AlertArguments> alerts = new();
@@ -39,6 +38,7 @@ public class Phone
     public Phone(string dataDir)
     {
         Directory.CreateDirectory(dataDir);
+        new Work();
         Console.SetOut(TextWriter.Synchronized(new Tee(Console.Out, transcript)));
         settings = new SettingsFile(Path.Combine(dataDir, "settings.json"));
         PhoneDownloader.Storage = Path.Combine(dataDir, "storage");
@@ -73,8 +73,8 @@ public class Phone
         {
             lock (alerts) alerts.Clear();
             shown.Clear();
-            App.ScreenWidth = 360;
-            App.ScreenHeight = 760;
+            App.ScreenWidth = (int)Xamarin.Forms.Device.Info.ScaledScreenSize.Width;
+            App.ScreenHeight = (int)Xamarin.Forms.Device.Info.ScaledScreenSize.Height;
             App.ApplicationVersion = Version;
             CrossLatestVersion.Current.InstalledVersion = Version;
             App.gDevicePlatform = DevicePlatform.Android;
@@ -101,7 +101,7 @@ public class Phone
         }
     }
 
-    /// <summary>Runs one typed command, waits for the app to settle and gives the screen.</summary>
+    /// <summary>Runs one typed command, waits for the app to settle and gives the screen; why a command can't be carried out is printed in brackets.</summary>
     public string Do(string command)
     {
         var verb = command.Trim().Split(' ', 2)[0].ToLowerInvariant();
@@ -200,13 +200,13 @@ public class Phone
                 return null;
             case "notification":
                 NotificationCenter.Current.Tap(int.TryParse(argument, out var number) ? number : NotificationCenter.Current.Shown.Count);
-                return "notification tapped";
+                return null;
             case "sleep":
                 app.SendSleep();
-                return "the app sleeps";
+                return null;
             case "resume":
                 app.SendResume();
-                return "the app resumed";
+                return null;
             default:
                 return "commands: tap <name or text>, type <field> <text>, search <text>, pick <picker> <choice>, toggle <switch text>, "
                     + "open <row>, play <row>, download <row>, end, refresh, answer <button>, back, menu, tab <title>, notification [n], "

@@ -7,25 +7,17 @@ using Xamarin.Forms;
 
 namespace MediaManager.Player
 {
-    public enum MediaPlayerState { Stopped, Loading, Buffering, Playing, Paused, Failed }
+    public enum MediaPlayerState { Stopped, Playing, Paused }
 }
 
 namespace MediaManager
 {
-    public interface IMediaManager
-    {
-        MediaPlayerState State { get; }
-        Task Play(string uri);
-        Task Play();
-        Task Pause();
-    }
-
     public static class CrossMediaManager
     {
-        public static IMediaManager Current { get; } = new PhonePlayer();
+        public static PhonePlayer Current { get; } = new PhonePlayer();
     }
 
-    class PhonePlayer : IMediaManager
+    public class PhonePlayer
     {
         string source;
 

@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Auth (not served by NuGet here), a sign-in service. The presenter stands in
-// for the provider's sign-in screen: it signs in the phone's own account (PHONE_ACCOUNT, set for the
-// phone stand-in), asks the provider's authorize address for a token through the network, and
+// for the provider's sign-in screen: it signs in the phone's own account (PHONE_ACCOUNT, by default
+// owner@phone.example), asks the provider's authorize address for a token through the network, and
 // completes the authenticator with an Account holding that access_token.
 using System;
 using System.Collections.Generic;
@@ -60,8 +60,6 @@ namespace Xamarin.Auth
 
     public class AuthenticatorErrorEventArgs : EventArgs
     {
-        public AuthenticatorErrorEventArgs(string message) => Message = message;
-        public string Message { get; }
     }
 
     public class OAuth2Authenticator
@@ -86,7 +84,7 @@ namespace Xamarin.Auth
         public event EventHandler<AuthenticatorErrorEventArgs> Error;
 
         internal void OnSucceeded(Account account) => Completed?.Invoke(this, new AuthenticatorCompletedEventArgs(account));
-        internal void OnError(string message) => Error?.Invoke(this, new AuthenticatorErrorEventArgs(message));
+        internal void OnError() => Error?.Invoke(this, new AuthenticatorErrorEventArgs());
     }
 
     public class Response
@@ -103,23 +101,18 @@ namespace Xamarin.Auth
         static readonly HttpClient client = new HttpClient();
         readonly string method;
         readonly Uri url;
-        readonly IDictionary<string, string> parameters;
         readonly Account account;
 
         public OAuth2Request(string method, Uri url, IDictionary<string, string> parameters, Account account)
         {
             this.method = method;
             this.url = url;
-            this.parameters = parameters;
             this.account = account;
         }
 
         public async Task<Response> GetResponseAsync()
         {
-            var address = url.ToString();
-            if (parameters != null && parameters.Count > 0)
-                address += (address.Contains("?") ? "&" : "?") + string.Join("&", parameters.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
-            var request = new HttpRequestMessage(new HttpMethod(method), address);
+            var request = new HttpRequestMessage(new HttpMethod(method), url);
             if (account != null && account.Properties.TryGetValue("access_token", out var token))
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             return new Response(await client.SendAsync(request));
@@ -148,7 +141,7 @@ namespace Xamarin.Auth.Presenters
                     .ToDictionary(p => p[0], p => WebUtility.UrlDecode(p[1]));
                 if (response.StatusCode != HttpStatusCode.Found || !values.ContainsKey("access_token"))
                 {
-                    authenticator.OnError("The provider gave no token.");
+                    authenticator.OnError();
                     return;
                 }
                 var account = new Account();
@@ -156,9 +149,9 @@ namespace Xamarin.Auth.Presenters
                     account.Properties[value.Key] = value.Value;
                 authenticator.OnSucceeded(account);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                authenticator.OnError(ex.Message);
+                authenticator.OnError();
             }
         }
     }

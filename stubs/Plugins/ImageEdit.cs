@@ -7,43 +7,30 @@ using SixLabors.ImageSharp;
 
 namespace Plugin.ImageEdit.Abstractions
 {
-    public interface IEditableImage
+    public class EditableImage
     {
-        byte[] ToPng();
-    }
+        readonly Image image;
 
-    public interface IImageEdit
-    {
-        Task<IEditableImage> CreateImageAsync(byte[] imageArray);
+        public EditableImage(Image image) => this.image = image;
+
+        public byte[] ToPng()
+        {
+            using (var stream = new MemoryStream())
+            {
+                image.SaveAsPng(stream);
+                return stream.ToArray();
+            }
+        }
     }
 }
 
 namespace Plugin.ImageEdit
 {
-    public static class CrossImageEdit
+    public class CrossImageEdit
     {
-        public static IImageEdit Current { get; } = new ImageEdit();
+        public static CrossImageEdit Current { get; } = new CrossImageEdit();
 
-        class ImageEdit : IImageEdit
-        {
-            public Task<IEditableImage> CreateImageAsync(byte[] imageArray) =>
-                Task.Run(() => (IEditableImage)new EditableImage(Image.Load(imageArray)));
-        }
-
-        class EditableImage : IEditableImage
-        {
-            readonly Image image;
-
-            public EditableImage(Image image) => this.image = image;
-
-            public byte[] ToPng()
-            {
-                using (var stream = new MemoryStream())
-                {
-                    image.SaveAsPng(stream);
-                    return stream.ToArray();
-                }
-            }
-        }
+        public Task<EditableImage> CreateImageAsync(byte[] imageArray) =>
+            Task.Run(() => new EditableImage(Image.Load(imageArray)));
     }
 }

@@ -10,8 +10,6 @@ namespace Plugin.LocalNotification
     public class NotificationTappedEventArgs : EventArgs
     {
         public string Data { get; set; }
-
-        public override string ToString() => Data;
     }
 
     public class AndroidOptions

@@ -4,20 +4,11 @@ using System.Globalization;
 
 namespace Plugin.Multilingual
 {
-    public interface IMultilingual
+    public class CrossMultilingual
     {
-        CultureInfo DeviceCultureInfo { get; }
-        CultureInfo CurrentCultureInfo { get; set; }
-    }
+        public static CrossMultilingual Current { get; } = new CrossMultilingual();
 
-    public static class CrossMultilingual
-    {
-        public static IMultilingual Current { get; } = new Multilingual();
-
-        class Multilingual : IMultilingual
-        {
-            public CultureInfo DeviceCultureInfo { get; } = CultureInfo.CurrentUICulture;
-            public CultureInfo CurrentCultureInfo { get; set; } = CultureInfo.CurrentUICulture;
-        }
+        public CultureInfo DeviceCultureInfo { get; } = CultureInfo.CurrentUICulture;
+        public CultureInfo CurrentCultureInfo { get; set; } = CultureInfo.CurrentUICulture;
     }
 }

@@ -9,7 +9,7 @@ namespace Plugin.LatestVersion
     public class LatestVersion
     {
         /// <summary>Set by the platform head (the phone stand-in) from the app's version.</summary>
-        public string InstalledVersion { get; set; } = "1.0.0";
+        public string InstalledVersion { get; set; }
 
         /// <summary>The store's latest version; null means the installed one.</summary>
         public string StoreVersion { get; set; }

@@ -19,7 +19,7 @@ namespace Rg.Plugins.Popup.Pages
 
 namespace Rg.Plugins.Popup.Animations
 {
-    public enum MoveAnimationOptions { Center, Left, Right, Top, Bottom }
+    public enum MoveAnimationOptions { Center }
 
     public class ScaleAnimation
     {

@@ -10,6 +10,7 @@ namespace Web;
 
 public class Backend
 {
+    static readonly JsonSerializerOptions indented = new() { WriteIndented = true };
     readonly string customersFile, downloadsFile, outboxFile, mp3Dir;
     readonly Func<string, string> mediaFile;
 
@@ -80,10 +81,15 @@ public class Backend
                     }
                     break;
                 case "UpdateCustomerFunctionV2":
-                    customer ??= (JsonObject)(customers[email] = new JsonObject());
-                    foreach (var (name, value) in body)
-                        customer[name] = value?.DeepClone();
-                    answer = "OK";
+                    if (customer == null)
+                        answer = "EMAIL_NOT_REGISTERED";
+                    else
+                    {
+                        // The app sends a whole customer in which only the settings carry values.
+                        foreach (var (name, value) in body.Where(field => field.Value != null))
+                            customer[name] = value.DeepClone();
+                        answer = "OK";
+                    }
                     break;
                 case "TrackingFunction":
                 case "DownloadedFunction":
@@ -112,7 +118,7 @@ public class Backend
     {
         var outbox = File.Exists(outboxFile) ? JsonNode.Parse(File.ReadAllText(outboxFile)).AsArray() : new JsonArray();
         outbox.Add(new JsonObject { ["To"] = to, ["Subject"] = subject, ["EmailText"] = text, ["RegistrationCode"] = code });
-        File.WriteAllText(outboxFile, outbox.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(outboxFile, outbox.ToJsonString(indented));
         Console.WriteLine($"[mail to {to}] {subject}: {text} {code}");
     }
 
@@ -124,24 +130,29 @@ public class Backend
         var target = Path.Combine(mp3Dir, Path.GetFileNameWithoutExtension(source) + "-" + Path.GetExtension(source).TrimStart('.') + ".mp3");
         lock (mp3Dir)
         {
-            if (!File.Exists(target))
-            {
-                using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-nostdin -loglevel error -y -i {source} -vn -c:a libmp3lame -b:a 128k -f mp3 {target}.part")
-                {
-                    RedirectStandardError = true,
-                });
-                ffmpeg.StandardError.ReadToEnd();
-                ffmpeg.WaitForExit();
-                if (ffmpeg.ExitCode != 0)
-                    return null;
-                File.Move(target + ".part", target);
-            }
+            if (!File.Exists(target) && !Ffmpeg(target, "-i", source, "-vn", "-c:a", "libmp3lame", "-b:a", "128k", "-f", "mp3"))
+                return null;
         }
         return target;
+    }
+
+    /// <summary>Makes the target file with ffmpeg, each argument passed as it is; false when ffmpeg fails.</summary>
+    internal static bool Ffmpeg(string target, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+        foreach (var argument in new[] { "-nostdin", "-loglevel", "error", "-y" }.Concat(arguments).Append(target + ".part"))
+            start.ArgumentList.Add(argument);
+        using var ffmpeg = Process.Start(start);
+        ffmpeg.StandardError.ReadToEnd();
+        ffmpeg.WaitForExit();
+        if (ffmpeg.ExitCode != 0)
+            return false;
+        File.Move(target + ".part", target);
+        return true;
     }
 
     static JsonObject Load(string file) => File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)).AsObject() : new JsonObject();
 
     static void Save(string file, JsonObject value) =>
-        File.WriteAllText(file, value.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(file, value.ToJsonString(indented));
 }

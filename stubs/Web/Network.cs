@@ -22,7 +22,6 @@ public static class Network
 {
     static int inFlight;
     static WebApplication app;
-    static TcpListener proxy;
 
     /// <summary>Requests being answered right now; the phone waits for 0 before it calls the screen settled.</summary>
     public static int InFlight => Volatile.Read(ref inFlight);
@@ -49,7 +48,7 @@ public static class Network
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
         var kestrelPort = new Uri(address).Port;
 
-        proxy = new TcpListener(IPAddress.Loopback, proxyPort);
+        var proxy = new TcpListener(IPAddress.Loopback, proxyPort);
         proxy.Start();
         _ = Task.Run(async () =>
         {

@@ -1,7 +1,6 @@
 // Stand-in for the site (www.smule.com), its short links (link.smule.com), its media host
 // (media.smule.com) and the sign-in providers' authorize and user-info addresses. Every answer is
 // built from data.json and the request, in the shapes the app's DataStore parses.
-using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -13,7 +12,6 @@ namespace Web;
 public class Site
 {
     const string Media = "https://media.smule.com";
-    const string EmptyList = "{\"list\":[],\"next_offset\":-1}";
     readonly JsonElement data;
     readonly Dictionary<string, JsonElement> accounts = new();
     readonly Dictionary<string, JsonElement> recordings = new();
@@ -113,8 +111,9 @@ public class Site
             var body = parts.Length == 4 && parts[3] == "ensembles"
                 ? $"\"recording\":{json},\"performances\":[]"
                 : $"\"performance\":{json},\"upNextRecommendations\":[]";
-            await Html(context, Text(recording, "title"),
-                $"<meta name=\"twitter:player:stream\" content=\"https://www.smule.com/p/{parts[2]}/stream?type={Text(recording, "type")}&amp;t=1\">",
+            // A recording with no media has no stream address on its page.
+            await Html(context, Text(recording, "title"), Text(recording, "media") == null ? ""
+                : $"<meta name=\"twitter:player:stream\" content=\"https://www.smule.com/p/{parts[2]}/stream?type={Text(recording, "type")}&amp;t=1\">",
                 "window.DataStore = {\"Pages\":{\"Recording\":{" + body + "}}};");
         }
         else if ((parts.Length == 2 && parts[0] == "song-info") || (parts.Length == 4 && parts[0] == "song" && parts[3] == "arrangement"))
@@ -163,8 +162,6 @@ public class Site
         var items = all.ToList();
         var page = items.Skip(Math.Max(offset, 0)).Take(size).ToList();
         context.Response.ContentType = "application/json";
-        if (page.Count == 0)
-            return context.Response.WriteAsync(EmptyList);
         var next = offset + page.Count < items.Count ? offset + page.Count : -1;
         var list = new JsonArray(page.Select(r => (JsonNode)Json(r)).ToArray());
         return context.Response.WriteAsync(new JsonObject { ["list"] = list, ["next_offset"] = next }.ToJsonString());
@@ -193,84 +190,32 @@ public class Site
         _ => $"{Media}/{Text(r, "key")}.m4a",
     };
 
-    JsonObject Person(string handle)
-    {
-        var account = accounts[handle];
-        return new JsonObject
-        {
-            ["account_id"] = account.GetProperty("account_id").GetInt64(),
-            ["handle"] = handle,
-            ["pic_url"] = $"{Media}/pics/{Text(account, "color")}.jpg",
-            ["url"] = "/" + handle,
-            ["is_vip"] = false,
-            ["is_verified"] = false,
-        };
-    }
-
     JsonObject Json(JsonElement r)
     {
         var key = Text(r, "key");
         var duet = Text(r, "duet");
         var other = Text(r, "other");
         var arrangement = Text(r, "arr_key");
-        var video = Text(r, "type") == "video";
-        long Number(string name) => r.GetProperty(name).GetInt64();
         return new JsonObject
         {
             ["key"] = key,
             ["performance_key"] = key,
-            ["join_link"] = null,
             ["type"] = Text(r, "type"),
             ["title"] = Text(r, "title"),
             ["artist"] = Text(r, "artist"),
-            ["message"] = Text(r, "message"),
             ["created_at"] = Text(r, "created"),
-            ["expire_at"] = null,
             ["seed"] = r.TryGetProperty("seed", out var seed) && seed.GetBoolean(),
-            ["closed"] = false,
             ["ensemble_type"] = duet != null ? "DUET" : other != null ? "GROUP" : "SOLO",
             ["child_count"] = Joins(r).Count(),
-            ["app_uid"] = "sing",
-            ["arr_type"] = null,
             ["arr_key"] = arrangement,
             ["song_id"] = "s" + arrangement,
-            ["perf_status"] = "a",
-            ["artist_twitter"] = null,
-            ["orig_track_city"] = new JsonObject { ["city"] = "Lisbon", ["country"] = "PT" },
-            ["media_url"] = video ? null : MediaUrl(r),
-            ["video_media_url"] = video ? MediaUrl(r) : null,
-            ["video_media_mp4_url"] = video ? MediaUrl(r) : null,
             ["cover_url"] = $"{Media}/covers/{Text(r, "cover")}.jpg",
             ["web_url"] = WebUrl(r),
             ["song_info_url"] = r.GetProperty("song_info").GetBoolean() ? "/song-info/" + arrangement : null,
-            ["stats"] = new JsonObject
-            {
-                ["total_performers"] = Performers(r).Count,
-                ["truncated_other_performers"] = "0",
-                ["total_listens"] = Number("listens"),
-                ["truncated_listens"] = Number("listens").ToString(),
-                ["total_loves"] = Number("loves"),
-                ["truncated_loves"] = Number("loves").ToString(),
-                ["total_comments"] = Number("comments"),
-                ["truncated_comments"] = Number("comments").ToString(),
-            },
-            ["performed_by"] = Text(r, "owner"),
-            ["performed_by_url"] = "/" + Text(r, "owner"),
-            ["owner"] = Person(Text(r, "owner")),
-            ["other_performers"] = new JsonArray(Performers(r).Skip(2).Select(p => (JsonNode)Person(p)).ToArray()),
-            ["duet"] = duet == null ? null : Person(duet),
-            ["other"] = other == null ? null : new JsonObject
-            {
-                ["pic_url"] = $"{Media}/pics/{Text(accounts[other], "color")}.jpg",
-                ["url"] = "/" + other,
-                ["label"] = other,
-                ["vip"] = false,
-                ["id"] = null,
-                ["verified_urls"] = new JsonArray(),
-            },
-            ["featured"] = false,
-            ["rm"] = null,
-            ["private"] = false,
+            ["stats"] = new JsonObject { ["total_listens"] = r.GetProperty("listens").GetInt64(), ["total_loves"] = r.GetProperty("loves").GetInt64() },
+            ["owner"] = new JsonObject { ["handle"] = Text(r, "owner") },
+            ["duet"] = duet == null ? null : new JsonObject { ["handle"] = duet },
+            ["other"] = other == null ? null : new JsonObject { ["label"] = other },
         };
     }
 
@@ -312,16 +257,8 @@ public class Site
         foreach (var (file, arguments) in jobs)
         {
             var target = Path.Combine(mediaDir, file);
-            if (File.Exists(target))
-                continue;
-            using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-nostdin -loglevel error -y {arguments} {target}.part")
-            {
-                RedirectStandardError = true,
-            });
-            ffmpeg.StandardError.ReadToEnd();
-            ffmpeg.WaitForExit();
-            if (ffmpeg.ExitCode == 0)
-                File.Move(target + ".part", target);
+            if (!File.Exists(target))
+                Backend.Ffmpeg(target, arguments.Split(' '));
         }
     }
 }

@@ -7,6 +7,8 @@ public class BrowseTests : PhoneTest
     [Fact]
     public void SettingsAreCheckedSavedAndSentToTheBackEnd()
     {
+        // A customer the back end holds, signed in with no Smule ID yet.
+        File.WriteAllText(Path.Combine(DataDir, "web", "customers.json"), """{"singer@mail.example": {"EmailAddress": "singer@mail.example", "Password": "hashed"}}""");
         Start(new { Email = "singer@mail.example" });
         Assert.Contains("Please enter a valid Smule username.", Do("tap Save"));
         Assert.Contains("Please enter a valid Smule username.", Do("answer OK", "type txtSmuleID nobody_here", "tap Save"));
@@ -18,20 +20,22 @@ public class BrowseTests : PhoneTest
         var sent = Customer("singer@mail.example");
         Assert.Equal("es", (string)sent["Language"]);
         Assert.Equal("1", (string)sent["ShowPreviewPage"]);
+        Assert.Equal("hashed", (string)sent["Password"]);
         Assert.Equal("MusicMovies", (string)StoredSettings()["DownloadLocation"]);
     }
 
     [Fact]
-    public void SideMenuShowsTheProfileAndItsEntries()
+    public void SideMenuShowsTheProfileAndItsEntriesAndOpensTheSiteInTheBrowser()
     {
         Start(new { Email = "singer@mail.example", MainSmuleID = "melody_rose", SmuleID = "echo_vale" });
         var menu = Do("menu");
         Assert.Contains("(picture https://media.smule.com/pics/pink.jpg)", menu);
         Assert.Contains("1.2K  followers  180  following", menu);
-        Assert.Contains("Singing every day since 2015.", menu);
+        Assert.Contains("Singing every day since 2015." + Environment.NewLine + "Duets and group songs welcome!", menu);
 
         Assert.Contains("Version 1.0.0", Do("tap About"));
-        Assert.Contains("(c) 2018-" + DateTime.Now.Year, Do("tap karaoke-saver.example"));
+        Do("tap karaoke-saver.example");
+        Assert.Contains("[browser] https://www.karaoke-saver.example/", Output);
         Assert.Contains("Download only recordings you have the right to keep", Do("menu", "tap Terms of Service"));
         Assert.Contains("=== Settings ===", Do("menu", "tap Settings"));
         Assert.Contains("=== echo_vale ===", Do("menu", "tap Home"));

@@ -12,11 +12,13 @@ namespace EvraLor.Tests;
 /// <summary>
 /// Drives the app through the phone stand-in as a person would: one phone and one network stand-in
 /// for the run, and each test on a phone with no settings or files and a back end with no customers.
+/// The data folder's name has a space, as a phone's or a user's folder may.
 /// </summary>
 public abstract class PhoneTest
 {
-    protected static readonly string DataDir = Path.Combine(Path.GetTempPath(), "evralor-tests");
+    protected static readonly string DataDir = Path.Combine(Path.GetTempPath(), "evralor tests");
     protected static readonly Phone Phone = Boot();
+    readonly int start;
 
     static Phone Boot()
     {
@@ -35,9 +37,13 @@ public abstract class PhoneTest
         CrossLatestVersion.Current.StoreVersion = null;
         while (PopupNavigation.Instance.PopupStack.Count > 0)
             PopupNavigation.Instance.PopAsync();
+        start = Phone.Transcript.Length;
     }
 
     protected static string Storage => Path.Combine(DataDir, "storage");
+
+    /// <summary>What the console has shown since this test began.</summary>
+    protected string Output => Phone.Transcript.Substring(start);
 
     /// <summary>Starts the app, with these settings already stored on the phone.</summary>
     protected static string Start(object settings = null, string sharedLink = null)
@@ -59,11 +65,16 @@ public abstract class PhoneTest
         IsTrial = trial,
     });
 
+    /// <summary>Runs the commands; each must be carried out (the phone says in brackets at a line's start why not) with no crash.</summary>
     protected static string Do(params string[] commands)
     {
         var screen = "";
         foreach (var command in commands)
+        {
+            var before = Phone.Transcript.Length;
             screen = Phone.Do(command);
+            Assert.DoesNotMatch(@"(?m)^\(|crashed", Phone.Transcript.Substring(before));
+        }
         return screen;
     }
 

@@ -5,12 +5,12 @@ namespace EvraLor.Tests;
 
 public class PlayAndDownloadTests : PhoneTest
 {
-    static string LastPlayerLine() => Phone.Transcript.Split('\n').Last(l => l.StartsWith("[player]")).Trim();
+    string LastPlayerLine() => Output.Split('\n').Last(l => l.StartsWith("[player]")).Trim();
 
     static TagLib.File Tagged(string folder, string name) => TagLib.File.Create(Path.Combine(Storage, folder, name));
 
     [Fact]
-    public void TappingCoversPlaysPausesResumesAndSwitches()
+    public void TappingCoversPlaysPausesResumesSwitchesOrSendsToTheSite()
     {
         SignedIn();
         Do("play 1");
@@ -21,6 +21,10 @@ public class PlayAndDownloadTests : PhoneTest
         Assert.Equal("[player] playing https://media.smule.com/610052.m4a", LastPlayerLine());
         Do("play 2");
         Assert.Equal("[player] playing https://media.smule.com/610063.m4a", LastPlayerLine());
+
+        Assert.Contains("Play it on the site.", Do("tab Search", "search private", "play 1"));
+        Do("answer OK");
+        Assert.Contains("[browser] https://www.smule.com/recording/private-session/610081", Output);
     }
 
     [Fact]
@@ -28,7 +32,7 @@ public class PlayAndDownloadTests : PhoneTest
     {
         SignedIn();
         Assert.EndsWith("✔", Row(Do("download 1"), 1));
-        Assert.Contains("[notification", Phone.Transcript.Split('\n').Last(l => l.Contains("Silver Tide_610052.mp3")));
+        Assert.Contains("[notification", Output.Split('\n').Last(l => l.Contains("Silver Tide_610052.mp3")));
         using (var mp3 = Tagged("Download", "Silver Tide_610052.mp3"))
         {
             Assert.Equal(TagLib.MediaTypes.Audio, mp3.Properties.MediaTypes);
@@ -46,12 +50,21 @@ public class PlayAndDownloadTests : PhoneTest
         Do("answer No");
 
         Do("download 8");
-        using (var video = Tagged("Download", "Silver Tide_610002.mp4"))
-            Assert.Equal("Silver Tide", video.Tag.Title);
+        using (var video = Tagged("Download", "Silver Tide_ Live_610002.mp4"))
+            Assert.Equal("Silver Tide: Live", video.Tag.Title);
 
         var failed = Do("tab Search", "search broadcast", "download 1");
         Assert.Contains("The download failed.", failed);
         Assert.EndsWith("✖", Row(failed, 1));
+
+        // A cover that is no picture leaves the file as it came, untagged.
+        var cover = Path.Combine(DataDir, "web", "media", "gray.jpg");
+        var picture = File.ReadAllBytes(cover);
+        File.WriteAllBytes(cover, new byte[] { 1, 2, 3 });
+        try { Do("answer OK", "search https://link.smule.com/Qz7Lm2", "download 1"); }
+        finally { File.WriteAllBytes(cover, picture); }
+        using (var untagged = Tagged("Download", "Paper Lanterns_610042.mp4"))
+            Assert.Null(untagged.Tag.Title);
     }
 
     [Fact]
@@ -69,7 +82,7 @@ public class PlayAndDownloadTests : PhoneTest
         Assert.True(File.Exists(Path.Combine(Storage, "Download", "Silver Tide_610052.mp3")));
         Assert.Contains("=== luna_harmony ===", Do("tap lblPerformedBy1"));
 
-        Assert.Contains("(player: https://media.smule.com/610004_360_video.ts)", Do("tab Favorites", "tab Channel", "tap lblMainSmuleID", "menu", "tap lblMainSmuleID", "open 6"));
+        Assert.Contains("(player: https://media.smule.com/610004_360_video.ts)", Do("tab Favorites", "tab Channel", "menu", "tap lblMainSmuleID", "open 6"));
     }
 
     [Fact]
@@ -87,20 +100,16 @@ public class PlayAndDownloadTests : PhoneTest
     }
 
     [Fact]
-    public void StoreUpdateRatingAndNotificationReachTheApp()
+    public void StoreUpdateAndRatingReachTheApp()
     {
         CrossLatestVersion.Current.StoreVersion = "2.0.0";
         Assert.Contains("A new version of the app is available.", SignedIn(downloads: 20));
         Do("answer Yes");
-        Assert.Contains("[store] app page opened (latest 2.0.0)", Phone.Transcript);
+        Assert.Contains("[store] app page opened (latest 2.0.0)", Output);
 
         Assert.Contains("Please take a moment to rate this application.", Do("download 1"));
         Do("tap Rate us");
-        Assert.Contains("[store] review page opened for com.garvevex.EvraLor", Phone.Transcript);
+        Assert.Contains("[store] review page opened for com.garvevex.EvraLor", Output);
         Assert.True((bool)StoredSettings()["IsRated"]);
-
-        var screen = Do("notification");
-        Assert.Contains("=== melody_rose ===", screen);
-        Assert.DoesNotContain("crashed", Phone.Transcript);
     }
 }

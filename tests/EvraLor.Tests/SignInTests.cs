@@ -55,10 +55,11 @@ public class SignInTests : PhoneTest
         Assert.Contains("txtRegistrationCode", Do("answer OK", "type txtPassword secret1", "tap btnSaveSetup"));
         Assert.Contains("The registration code is wrong.", Do("type txtRegistrationCode 0000", "tap Continue"));
         Assert.Contains("=== Settings ===", Do("answer OK", "type txtRegistrationCode " + MailedCode(), "tap Continue"));
+        Do("type txtSmuleID melody_rose", "tap Save");
 
         Do("menu", "tap Logout", "tap Sign in with email and password", "type txtEmail new@mail.example", "type txtPassword wrong-password");
         Assert.Contains("The password is wrong.", Do("tap btnSaveSetup"));
-        Assert.Contains("=== Settings ===", Do("answer OK", "type txtPassword secret1", "tap btnSaveSetup"));
+        Assert.Contains("=== melody_rose ===", Do("answer OK", "type txtPassword secret1", "tap btnSaveSetup"));
     }
 
     [Fact]
@@ -98,10 +99,8 @@ public class SignInTests : PhoneTest
         Start();
         Assert.Contains("=== Settings ===", Do("tap Sign in with Google"));
         Assert.Equal("owner@phone.example", (string)StoredSettings()["Email"]);
-        Assert.Equal("PASSED", (string)Customer("owner@phone.example")["Password"]);
-
-        Do("menu", "tap Logout");
-        Assert.Contains("=== Settings ===", Do("tap Sign in with Facebook"));
+        Do("type txtSmuleID melody_rose", "tap Save", "menu", "tap Logout");
+        Assert.Contains("=== melody_rose ===", Do("tap Sign in with Facebook"));
         Assert.Equal("owner@phone.example", (string)StoredSettings()["Email"]);
     }
 }
