@@ -54,12 +54,12 @@ public abstract class PhoneTest
         return Phone.Screen();
     }
 
-    /// <summary>Starts the app as a registered user who follows this account.</summary>
-    protected static string SignedIn(string smuleId = "melody_rose", int downloads = 0, bool trial = false) => Start(new
+    /// <summary>Starts the app as a registered user who follows melody_rose.</summary>
+    protected static string SignedIn(int downloads = 0, bool trial = false) => Start(new
     {
         Email = trial ? "trial@guest.example" : "singer@mail.example",
-        MainSmuleID = smuleId,
-        SmuleID = smuleId,
+        MainSmuleID = "melody_rose",
+        SmuleID = "melody_rose",
         SettingsConvertSongToMp3 = true,
         CountDownload = downloads,
         IsTrial = trial,
