@@ -56,19 +56,19 @@ namespace EvraLor
 
         public async Task<IList<RecordingList>> GetItemsAsync(int Page, int PageSize)
         {
-            string urlAddress = string.Format("https://www.smule.com/s/profile/performance/{0}/sing?offset={1}&size={2}", Settings.SmuleID, (Page == 0) ? "0" : (Page * PageSize).ToString(), (Page * PageSize).ToString());
+            string urlAddress = string.Format("https://www.smule.com/s/profile/performance/{0}/sing?offset={1}&size={2}", Settings.SmuleID, (Page == 0) ? "0" : (Page * PageSize).ToString(), PageSize.ToString());
             return await this.GetRecordingListAsync(Page, PageSize, urlAddress);
         }
 
         public async Task<IList<RecordingList>> GetFavoritesAsync(int Page, int PageSize)
         {
-            string urlAddress = string.Format("https://www.smule.com/{0}/favorites/json?offset={1}&size={2}", Settings.SmuleID, (Page == 0) ? "0" : (Page * PageSize).ToString(), (Page * PageSize).ToString());
+            string urlAddress = string.Format("https://www.smule.com/{0}/favorites/json?offset={1}&size={2}", Settings.SmuleID, (Page == 0) ? "0" : (Page * PageSize).ToString(), PageSize.ToString());
             return await this.GetRecordingListAsync(Page, PageSize, urlAddress);
         }
 
         public async Task<IList<RecordingList>> GetEnsemblesAsync(string Key, int Page, int PageSize)
         {
-            string urlAddress = string.Format("https://www.smule.com/p/{0}/list_duets?offset={1}&size={2}", Key, (Page == 0) ? "0" : (Page * PageSize).ToString(), (Page * PageSize).ToString());
+            string urlAddress = string.Format("https://www.smule.com/p/{0}/list_duets?offset={1}&size={2}", Key, (Page == 0) ? "0" : (Page * PageSize).ToString(), PageSize.ToString());
             return await this.GetRecordingListAsync(Page, PageSize, urlAddress);
         }
 
@@ -79,7 +79,7 @@ namespace EvraLor
             urlAddress = Settings.SearchString;
             if (!string.IsNullOrEmpty(urlAddress))
             {
-                urlAddress = string.Format("https://www.smule.com/search/by_type?q={0}&type=recording&sort=popular&offset={1}&size={2}", HttpUtility.UrlEncode(urlAddress), (Page == 0) ? "0" : (Page * PageSize).ToString(), (Page == 0) ? "0" : (Page * PageSize).ToString());
+                urlAddress = string.Format("https://www.smule.com/search/by_type?q={0}&type=recording&sort=popular&offset={1}&size={2}", HttpUtility.UrlEncode(urlAddress), (Page == 0) ? "0" : (Page * PageSize).ToString(), PageSize.ToString());
                 return await this.GetRecordingListAsync(Page, PageSize, urlAddress);
             }
             else
@@ -94,7 +94,7 @@ namespace EvraLor
             var retval = string.Empty;
             try
             {
-                TagLib.File mp3File = TagLib.File.Create(fileName);
+                using TagLib.File mp3File = TagLib.File.Create(fileName);
 
                 Tag tags = mp3File.Tag;
 
@@ -125,8 +125,9 @@ namespace EvraLor
                 mp3File.Save();
                 mp3File.Dispose();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                retval = ex.Message;
             }
             return retval;
         }
@@ -483,7 +484,9 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                httpResponse.Close();
                 return true;
             }
             catch (Exception e)
@@ -521,6 +524,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (Stream stream = httpWebResponse.GetResponseStream())
@@ -568,6 +572,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (Stream stream = httpWebResponse.GetResponseStream())
@@ -612,6 +617,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (Stream stream = httpWebResponse.GetResponseStream())
@@ -660,6 +666,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (Stream stream = httpWebResponse.GetResponseStream())
@@ -713,6 +720,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (Stream stream = httpWebResponse.GetResponseStream())
@@ -785,6 +793,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (Stream stream = httpWebResponse.GetResponseStream())
@@ -846,10 +855,14 @@ namespace EvraLor
             Settings.DownloadedItem = string.Empty;
         }
 
+        // A random key known only to this run of the app, so no one can work out an address's code
+        // from the address alone.
+        static readonly byte[] codeKey = new HMACMD5().Key;
+
         public string GetHashEmail(string emailAddress)
         {
-            // Create a new instance of the MD5CryptoServiceProvider object.
-            MD5 md5Hasher = MD5.Create();
+            // Create a new MD5 hasher keyed with codeKey, so the code can only come from the mail.
+            HMACMD5 md5Hasher = new HMACMD5(codeKey);
 
             // Convert the input string to a byte array and compute the hash.
             var strByte = Encoding.ASCII.GetBytes(emailAddress.Trim().ToLower());
@@ -1062,6 +1075,10 @@ namespace EvraLor
                                 });
                             }
                         }
+                        else
+                        {
+                            System.IO.File.WriteAllBytes(downloader.GetOutputPath(fileName), taggedData);
+                        }
                         
                         Device.BeginInvokeOnMainThread(() =>
                         {
@@ -1130,6 +1147,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (MemoryStream memStream = new MemoryStream())
@@ -1238,6 +1256,7 @@ namespace EvraLor
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 byte[] buffer = Encoding.UTF8.GetBytes(json);
                 requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     using (Stream stream = httpWebResponse.GetResponseStream())

@@ -22,6 +22,7 @@ namespace EvraLor
         {
             InitializeComponent();
             viewModel = new LoadingViewModel();
+            viewModel.LoadingText = loadingText;
             // Set after InitializeComponent so XAML-created elements inherit it.
             BindingContext = viewModel;
         }

@@ -186,11 +186,11 @@ namespace EvraLor.Models
                             m_day = i - 1; break;
                         }
                     }
-                    // Adding 1 rounds a partial day up, e.g. 30 hours past the last whole month
-                    // gives 2d.
-                    int m_dayDr = now.Subtract(m_months.AddMonths(m_day)).Days + 1;
-                    int m_hours = now.Subtract(m_months).Hours + 1;
-                    int m_minute = now.Subtract(m_months).Minutes + 1;
+                    // Whole days, hours and minutes, e.g. 30 hours past the last whole month gives
+                    // 1d; adding 1 to the seconds shows a recording made this second as 1s.
+                    int m_dayDr = now.Subtract(m_months.AddMonths(m_day)).Days;
+                    int m_hours = now.Subtract(m_months).Hours;
+                    int m_minute = now.Subtract(m_months).Minutes;
                     int m_seconds = now.Subtract(m_months).Seconds + 1;
 
                     int x = 0;

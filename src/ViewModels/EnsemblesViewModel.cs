@@ -62,6 +62,7 @@ namespace EvraLor.ViewModels
                 }
                 catch (Exception)
                 {
+                    _EnsemblePage--;
                 }
                 finally
                 {

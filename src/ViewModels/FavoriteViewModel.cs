@@ -63,6 +63,7 @@ namespace EvraLor.ViewModels
                 }
                 catch (Exception)
                 {
+                    _FavoritePage--;
                 }
                 finally
                 {

@@ -67,6 +67,7 @@ namespace EvraLor.ViewModels
                 }
                 catch (Exception)
                 {
+                    _ItemPage--;
                 }
                 finally
                 {

@@ -46,8 +46,8 @@ namespace EvraLor.ViewModels
 
                 try
                 {
-                    // Post-increment: the first call requests page 0, and the counter advances
-                    // even when the request throws.
+                    // Post-increment: the first call requests page 0; a page that throws steps the
+                    // counter back, so the next call asks for it again.
                     var newData = await dataStore.GetSearchAsync(_SearchPage++, _SearchPageSize);
 
                     foreach (var item in newData)
@@ -69,7 +69,7 @@ namespace EvraLor.ViewModels
                 }
                 catch (Exception)
                 {
-
+                    _SearchPage--;
                 }
                 finally
                 {

@@ -67,7 +67,7 @@ namespace EvraLor.ViewModels
             Languages.Add(new Models.Language { DisplayName = "Português - Portuguese", ShortName = "pt" });
             Languages.Add(new Models.Language { DisplayName = "Deutsch - German", ShortName = "de" });
             Languages.Add(new Models.Language { DisplayName = "Bahasa Indonesia - Indonesian", ShortName = "id" });
-            Languages.Add(new Models.Language { DisplayName = "Bahasa Melayu - Malay", ShortName = "my" });
+            Languages.Add(new Models.Language { DisplayName = "Bahasa Melayu - Malay", ShortName = "ms" });
             Languages.Add(new Models.Language { DisplayName = "日本語 (nihongo) - Japanese", ShortName = "ja" });
             Languages.Add(new Models.Language { DisplayName = "한국어 [韓國語] (han-guk-eo) - Korean", ShortName = "ko" });
             Languages.Add(new Models.Language { DisplayName = "ภาษาไทย (paasaa-tai) - Thai", ShortName = "th" });

@@ -111,7 +111,7 @@ namespace EvraLor.Views
                 else
                     PlaySong(performanceKey, webUrl);
             }
-            else if (CrossMediaManager.Current.State == MediaPlayerState.Stopped)
+            else if (CrossMediaManager.Current.State == MediaPlayerState.Stopped || App.gCurrentWebUrl != webUrl)
             {
                 if (App.gCurrentWebUrl == webUrl)
                 {
@@ -197,7 +197,7 @@ namespace EvraLor.Views
 
         void btnClose_Clicked(object sender, EventArgs e)
         {
-            Navigation.PopModalAsync();
+            Navigation.PopAsync();
         }
 
         DataStore dataStore = new DataStore();

@@ -116,7 +116,7 @@ namespace EvraLor.Views
                 else
                     PlaySong(performanceKey, webUrl);
             }
-            else if (CrossMediaManager.Current.State == MediaManager.Player.MediaPlayerState.Stopped)
+            else if (CrossMediaManager.Current.State == MediaManager.Player.MediaPlayerState.Stopped || App.gCurrentWebUrl != webUrl)
             {
                 if (App.gCurrentWebUrl == webUrl)
                     await CrossMediaManager.Current.Play();

@@ -38,7 +38,7 @@ namespace EvraLor.Views
 
         private void btnClose_Clicked(object sender, EventArgs e)
         {
-            Navigation.PopModalAsync();
+            Navigation.PopAsync();
         }
 
         private async void btnDownload_Clicked(object sender, EventArgs e)

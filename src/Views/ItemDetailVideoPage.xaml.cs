@@ -41,7 +41,7 @@ namespace EvraLor.Views
 
         void btnClose_Clicked(object sender, EventArgs e)
         {
-            Navigation.PopModalAsync();
+            Navigation.PopAsync();
         }
 
         private async void btnDownload_Clicked(object sender, EventArgs e)

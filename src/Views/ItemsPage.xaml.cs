@@ -104,8 +104,7 @@ namespace EvraLor.Views
             var webUrl = recording.WebUrl;
 
             // Tapping the row that is already current toggles between pause and resume; tapping
-            // any other row starts that row's song. The three states differ only in what the
-            // current row does.
+            // any other row starts that row's song, in whatever state the player is.
             if (CrossMediaManager.Current.State == MediaPlayerState.Playing)
             {
                 if (App.gCurrentWebUrl == webUrl)
@@ -128,7 +127,7 @@ namespace EvraLor.Views
                     PlaySong(performanceKey, webUrl);
                 }
             }
-            else if (CrossMediaManager.Current.State == MediaPlayerState.Stopped)
+            else if (CrossMediaManager.Current.State == MediaPlayerState.Stopped || App.gCurrentWebUrl != webUrl)
             {
                 if (App.gCurrentWebUrl == webUrl)
                 {

@@ -48,7 +48,7 @@ namespace EvraLor.Views
                 new Models.Language(){ DisplayName = "Deutsch - German", ShortName = "de" },
 
                 new Models.Language(){ DisplayName = "Bahasa Indonesia - Indonesian", ShortName = "id" },
-                new Models.Language(){ DisplayName = "Bahasa Melayu - Malay", ShortName = "my" },
+                new Models.Language(){ DisplayName = "Bahasa Melayu - Malay", ShortName = "ms" },
 
                 new Models.Language(){ DisplayName = "日本語 (nihongo) - Japanese", ShortName = "ja" },
                 new Models.Language(){ DisplayName = "한국어 [韓國語] (han-guk-eo) - Korean", ShortName = "ko" },

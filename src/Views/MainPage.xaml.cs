@@ -41,7 +41,15 @@ namespace EvraLor.Views
 
         private async void CheckVersion()
         {
-            var isLatest = await CrossLatestVersion.Current.IsUsingLatestVersion();
+            // A lookup that fails, as it does offline, is taken as the latest version.
+            var isLatest = true;
+            try
+            {
+                isLatest = await CrossLatestVersion.Current.IsUsingLatestVersion();
+            }
+            catch(Exception)
+            {
+            }
             if (!isLatest)
             {
                 if(await DisplayAlert(AppResources.NewVersionAvailable,AppResources.NewVersionAvailableMessage,AppResources.Yes,AppResources.No))

@@ -71,7 +71,7 @@ namespace EvraLor.Views {
                 new EvraLor.Models.Language
                 {
                     DisplayName = "Bahasa Melayu - Malay",
-                    ShortName = "my"
+                    ShortName = "ms"
                 },
                 new EvraLor.Models.Language
                 {

@@ -117,6 +117,7 @@ namespace EvraLor.Views
                     catch(Exception ex)
                     {
                         ex.ToString();
+                        await DisplayAlert(EvraLor.Resources.AppResources.Error, EvraLor.Resources.AppResources.FailedToGetRecordingDetails, EvraLor.Resources.AppResources.OK);
                     }
                 }
                 else
@@ -133,6 +134,8 @@ namespace EvraLor.Views
                 else
                 {
                     BindingContext = viewModel = new SearchViewModel();
+                    // A link's result set ItemsSource itself, which undid the XAML's binding.
+                    SearchListView.SetBinding(ListView.ItemsSourceProperty, nameof(SearchViewModel.SearchItems));
                 }
             }
             sbSearch.IsEnabled = true;
@@ -189,7 +192,7 @@ namespace EvraLor.Views
                     PlaySong(performanceKey, webUrl);
                 }
             }
-            else if (CrossMediaManager.Current.State == MediaManager.Player.MediaPlayerState.Stopped)
+            else if (CrossMediaManager.Current.State == MediaManager.Player.MediaPlayerState.Stopped || App.gCurrentWebUrl != webUrl)
             {
                 if (App.gCurrentWebUrl == webUrl)
                 {

@@ -152,13 +152,11 @@ public class Site
         return Html(context, "Not found", "", "", "<div class=\"page-error\">This page isn't available.</div>");
     }
 
-    /// <summary>A page of a list: size 0 is read as 25; past the end the list is empty and next_offset -1.</summary>
+    /// <summary>A page of a list: size items from offset; past the end the list is empty and next_offset -1.</summary>
     Task List(HttpContext context, IEnumerable<JsonElement> all)
     {
         int.TryParse(context.Request.Query["offset"], out var offset);
         int.TryParse(context.Request.Query["size"], out var size);
-        if (size <= 0)
-            size = 25;
         var items = all.ToList();
         var page = items.Skip(Math.Max(offset, 0)).Take(size).ToList();
         context.Response.ContentType = "application/json";

@@ -52,6 +52,7 @@ public class BrowseTests : PhoneTest
         Assert.Contains("ItemsListView: 34 rows", Do("end"));
         Assert.Contains("ItemsListView: 34 rows", Do("end"));
         Assert.Contains("ItemsListView: 25 rows", Do("refresh"));
+        Assert.Equal("3h", new Models.RecordingList { CreatedAt = DateTimeOffset.Now.AddHours(-3) }.Aged);
     }
 
     [Fact]
@@ -72,6 +73,7 @@ public class BrowseTests : PhoneTest
         Assert.Contains("1. Paper Lanterns  melody_rose  ▶  1520", words);
         Assert.Contains("1. Northbound Train  melody_rose + echo_vale", Do("search https://www.smule.com/recording/northbound-train/610003"));
         Assert.Contains("1. Paper Lanterns  nightowl_jay  ▶  75", Do("search https://link.smule.com/Qz7Lm2"));
+        Assert.Contains("SearchListView: 7 rows", Do("search paper"));
 
         var shared = Start(new { Email = "singer@mail.example", MainSmuleID = "melody_rose", SmuleID = "melody_rose" }, "https://link.smule.com/aB3xY9");
         Assert.Contains("1. Northbound Train  melody_rose + echo_vale", shared);

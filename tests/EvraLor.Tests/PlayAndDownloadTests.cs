@@ -65,6 +65,11 @@ public class PlayAndDownloadTests : PhoneTest
         finally { File.WriteAllBytes(cover, picture); }
         using (var untagged = Tagged("Download", "Paper Lanterns_610042.mp4"))
             Assert.Null(untagged.Tag.Title);
+
+        // A phone that is not Android gets the file in its download folder too.
+        App.gDevicePlatform = Xamarin.Essentials.DevicePlatform.Unknown;
+        Do("search https://link.smule.com/aB3xY9", "download 1");
+        Assert.True(File.Exists(Path.Combine(Storage, "Download", "Northbound Train_610003.mp3")));
     }
 
     [Fact]

@@ -20,6 +20,8 @@ public class SignInTests : PhoneTest
         Start();
         Assert.Contains("[Se connecter avec Google]", Do("pick PickerLanguages Français - French"));
         Assert.Contains("=== Se connecter avec e-mail et mot de passe ===", Do("tap btnSignInWithEmailAndPassword"));
+        Assert.Contains("=== Log masuk dengan e-mel dan kata laluan ===", Do("tap lblBack", "pick PickerLanguages Bahasa Melayu", "tap btnSignInWithEmailAndPassword"));
+        Assert.Equal("ms", (string)StoredSettings()["Language"]);
 
         var register = Do("tap lblBack", "tap btnRegister", "pick PickerLanguages Deutsch - German");
         Assert.Contains("txtSmuleID: \"\" (Smule-Benutzername)", register);
