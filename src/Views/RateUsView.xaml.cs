@@ -19,7 +19,7 @@ namespace EvraLor.Views
 	    /// Rating and declining both set IsRated; background taps are disabled, so these two
 	    /// buttons are the only way out.
 	    /// </summary>
-	    private async void btnVerifyRegistrationCode_OnClicked(object sender, EventArgs e)
+	    private async void btnRateUs_OnClicked(object sender, EventArgs e)
 	    {
 		    CrossStoreReview.Current.OpenStoreReviewPage("com.garvevex.EvraLor");
 		    await PopupNavigation.Instance.PopAsync(true);
@@ -27,7 +27,7 @@ namespace EvraLor.Views
 		    Settings.IsRated = true;
         }
 
-        private async void btnCloseRegistration_OnClicked(object sender, EventArgs e)
+        private async void btnNoThanks_OnClicked(object sender, EventArgs e)
         {
 	        await PopupNavigation.Instance.PopAsync(true);
 	        Settings.IsRated = true;
