@@ -51,23 +51,23 @@ namespace EvraLor.Views
             {
                 btnDownload.IsEnabled = false;
 
-                RecordingList s = viewModel.Item;
-                string PerformanceKey = s.PerformanceKey;
-                string WebUrl = s.WebUrl;
+                RecordingList recordingData = viewModel.Item;
+                string PerformanceKey = recordingData.PerformanceKey;
+                string WebUrl = recordingData.WebUrl;
                 string SongURL = viewModel.SongURL;
 
-                string rt = await Task.Run(() => dataStore.Download_Clicked(btnDownload, PerformanceKey, WebUrl, SongURL));
+                string errorMessage = await Task.Run(() => dataStore.Download_Clicked(btnDownload, PerformanceKey, WebUrl, SongURL));
 
-                if (!string.IsNullOrEmpty(rt))
+                if (!string.IsNullOrEmpty(errorMessage))
                 {
-                    if (rt == AppResources.PlaySongFromSmule)
+                    if (errorMessage == AppResources.PlaySongFromSmule)
                     {
                         await DisplayAlert(AppResources.Error, AppResources.PlaySongFromSmule, AppResources.OK);
                         await dataStore.OpenBrowserWebUrl(WebUrl);
                         
                     }
                     else
-                        await DisplayAlert(AppResources.Error, rt, AppResources.OK);
+                        await DisplayAlert(AppResources.Error, errorMessage, AppResources.OK);
                 }
             }
         }
@@ -126,28 +126,28 @@ namespace EvraLor.Views
                 RecordingList item = viewModel.Item;
                 string lyrics = await Task.Run(() => dataStore.GetSongLyrics(item.WebUrl, item.PerformanceKey, item.ArrKey, item.EnsembleType, item.Seed, item.SongInfoUrl == null ? string.Empty : item.SongInfoUrl.ToString(), false));
 
-                int d = 1500;
+                int heightRequest = 1500;
                 double noOfReturns = Regex.Matches(lyrics, "<br>").Count / 30;
-                double z = System.Math.Round((750 + (375 * noOfReturns)));
+                double lyricsHeightRequest = System.Math.Round((750 + (375 * noOfReturns)));
 
-                if (z > d && z < 3000)
+                if (lyricsHeightRequest > heightRequest && lyricsHeightRequest < 3000)
                 {
-                    d = (int)z;
+                    heightRequest = (int)lyricsHeightRequest;
                 }
 
                 var htmlSource = new HtmlWebViewSource();
 
-                var _mContent = @"<html><body>
+                var _style = @"<html><body>
                             <style>html,body {
                               margin:0;
                               padding:10;
                               font-size: 14px;
                             }</style>";
 
-                var _bContent = @"</body></html>";
+                var _endBodytag = @"</body></html>";
 
-                htmlSource.Html = $"{_mContent}{lyrics}{_bContent}";
-                webView.HeightRequest = d;
+                htmlSource.Html = $"{_style}{lyrics}{_endBodytag}";
+                webView.HeightRequest = heightRequest;
                 webView.Source = htmlSource;
 
                 txtShowLyrics.Text = string.Empty;
