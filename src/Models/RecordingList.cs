@@ -172,59 +172,59 @@ namespace EvraLor.Models
                     // The elapsed ticks are read as a date counted from year 1, so 400 days
                     // elapsed lands in year 2 and gives 1 year.
                     int m_years = new DateTime(DateTime.Now.Subtract(dtFrom).Ticks).Year - 1;
-                    DateTime m_months = dtFrom.AddYears(m_years);
+                    DateTime m_afterYears = dtFrom.AddYears(m_years);
                     // Counts whole months past the last full year. An exact hit keeps i, and
                     // overshooting steps back one.
-                    int m_day = 0; for (int i = 1; i <= 12; i++)
+                    int m_months = 0; for (int i = 1; i <= 12; i++)
                     {
-                        if (m_months.AddMonths(i) == now)
+                        if (m_afterYears.AddMonths(i) == now)
                         {
-                            m_day = i; break;
+                            m_months = i; break;
                         }
-                        else if (m_months.AddMonths(i) >= now)
+                        else if (m_afterYears.AddMonths(i) >= now)
                         {
-                            m_day = i - 1; break;
+                            m_months = i - 1; break;
                         }
                     }
                     // Whole days, hours and minutes, e.g. 30 hours past the last whole month gives
                     // 1d; adding 1 to the seconds shows a recording made this second as 1s.
-                    int m_dayDr = now.Subtract(m_months.AddMonths(m_day)).Days;
-                    int m_hours = now.Subtract(m_months).Hours;
-                    int m_minute = now.Subtract(m_months).Minutes;
-                    int m_seconds = now.Subtract(m_months).Seconds + 1;
+                    int m_days = now.Subtract(m_afterYears.AddMonths(m_months)).Days;
+                    int m_hours = now.Subtract(m_afterYears).Hours;
+                    int m_minute = now.Subtract(m_afterYears).Minutes;
+                    int m_seconds = now.Subtract(m_afterYears).Seconds + 1;
 
-                    int x = 0;
-                    string xx = string.Empty;
+                    int count = 0;
+                    string unit = string.Empty;
 
                     if (m_years > 0)
                     {
-                        x = m_years; xx = "y";
+                        count = m_years; unit = "y";
                     }
-                    else if (m_day > 0)
+                    else if (m_months > 0)
                     {
-                        x = m_day; xx = "mo";
+                        count = m_months; unit = "mo";
                     }
-                    else if (m_dayDr > 0)
+                    else if (m_days > 0)
                     {
-                        x = m_dayDr; xx = "d";
+                        count = m_days; unit = "d";
                     }
                     else if (m_hours > 0)
                     {
-                        x = m_hours; xx = "h";
+                        count = m_hours; unit = "h";
                     }
                     else if (m_minute > 0)
                     {
-                        x = m_minute; xx = "m";
+                        count = m_minute; unit = "m";
                     }
                     else if (m_seconds > 0)
                     {
-                        x = m_seconds; xx = "s";
+                        count = m_seconds; unit = "s";
                     }
-                    return $"{x.ToString()}{xx}";
+                    return $"{count.ToString()}{unit}";
                 }
                 catch
                 {
-                    return $"{"0"}{"s"}";
+                    return "0s";
                 }
             }
         }
