@@ -943,7 +943,7 @@ namespace EvraLor
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     label.IsEnabled = true;
-                    label.Text = "\uF019";
+                    label.Text = FontAwesome.FontAwesomeIcons.Download;
                 });
                 return AppResources.PlaySongFromSmule;
             }
@@ -985,7 +985,7 @@ namespace EvraLor
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            label.Text = "\uF058";
+                            label.Text = FontAwesome.FontAwesomeIcons.CheckCircle;
                             label.TextColor = Color.FromHex("#008000");
                         });
                         return string.Empty;
@@ -1082,7 +1082,7 @@ namespace EvraLor
                         
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            label.Text = "\uF058";
+                            label.Text = FontAwesome.FontAwesomeIcons.CheckCircle;
                             label.TextColor = Color.FromHex("#008000");
                         });
 
@@ -1114,7 +1114,7 @@ namespace EvraLor
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         label.IsEnabled = true;
-                        label.Text = "\uF019";
+                        label.Text = FontAwesome.FontAwesomeIcons.Download;
                     });
                     return AppResources.PlaySongFromSmule;
                 }

@@ -1,7 +1,7 @@
 namespace FontAwesome
 {
     /// <summary>
-    /// Font Awesome glyphs that the code compares with the download mark.
+    /// Font Awesome glyphs of the download mark, which the code sets and compares.
     /// </summary>
     public static class FontAwesomeIcons
     {

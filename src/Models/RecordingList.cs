@@ -234,17 +234,17 @@ namespace EvraLor.Models
             {
                 // Shows the first glyph when PerformanceKey is in App.gDownloadedItem. That list
                 // lives outside this object, so nothing here raises a change when it changes.
-                if (App.gDownloadedItem.Where(s => s == PerformanceKey).Count() > 0) return "\uF058";
-                else return "\uF019";
+                if (App.gDownloadedItem.Where(s => s == PerformanceKey).Count() > 0) return FontAwesome.FontAwesomeIcons.CheckCircle;
+                else return FontAwesome.FontAwesomeIcons.Download;
             }
         }
         public string DownloadStatusColor
         {
             get
             {
-                // This must compare with the same literal DownloadStatus returns, or every item
+                // This must compare with the same glyph that DownloadStatus returns, or every item
                 // shows "Accent".
-                if (DownloadStatus == "\uF058") return "Green";
+                if (DownloadStatus == FontAwesome.FontAwesomeIcons.CheckCircle) return "Green";
                 else return "Accent";
             }
         }

@@ -159,14 +159,14 @@ namespace EvraLor.Views
 
             // The label glyph doubles as the download state: the first glyph means already
             // downloaded and asks before downloading again, the second means not yet downloaded.
-            if (label.Text == "\uF058")
+            if (label.Text == FontAwesome.FontAwesomeIcons.CheckCircle)
                 if (await DisplayAlert(AppResources.Confirmation, AppResources.DoYouWantToReDownloadThis, AppResources.Yes, AppResources.No))
                 {
                     isValid = true;
                     label.TextColor = Color.Accent;
                 }
 
-            if (isValid || label.Text == "\uF019")
+            if (isValid || label.Text == FontAwesome.FontAwesomeIcons.Download)
             {
                 // The trial notice is shown only when the count is exactly 10, and the download
                 // still proceeds afterwards.

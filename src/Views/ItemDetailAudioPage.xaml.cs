@@ -45,7 +45,7 @@ namespace EvraLor.Views
         {
             Label lbl = (Label)sender;
 
-            if (lbl.Text == "\uF019")
+            if (lbl.Text == FontAwesome.FontAwesomeIcons.Download)
             {
                 lbl.IsEnabled = false;
 

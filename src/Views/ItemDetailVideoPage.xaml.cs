@@ -47,7 +47,7 @@ namespace EvraLor.Views
         private async void btnDownload_Clicked(object sender, EventArgs e)
         {
             Label btnDownload = (Label)sender;
-            if (btnDownload.Text == "\uf019")
+            if (btnDownload.Text == FontAwesomeIcons.Download)
             {
                 btnDownload.IsEnabled = false;
 

@@ -181,7 +181,7 @@ namespace EvraLor.Views
 
             // This glyph marks an item as already downloaded; the user must confirm before it is
             // fetched again.
-            if (label.Text == "\uf058")
+            if (label.Text == FontAwesome.FontAwesomeIcons.CheckCircle)
             {
                 bool answer = await DisplayAlert(EvraLor.Resources.AppResources.Confirmation, EvraLor.Resources.AppResources.DoYouWantToReDownloadThis, EvraLor.Resources.AppResources.Yes, EvraLor.Resources.AppResources.No);
 
@@ -194,7 +194,7 @@ namespace EvraLor.Views
 
             // A fresh download runs when the label shows the download glyph; a confirmed
             // re-download also runs.
-            if (isValid || label.Text == "\uf019")
+            if (isValid || label.Text == FontAwesome.FontAwesomeIcons.Download)
             {
                 // The trial warning shows only when the count equals exactly 10, so it appears
                 // once rather than on every later download.

@@ -233,7 +233,7 @@ namespace EvraLor.Views
 
             bool isValid = false;
             {
-                if (label.Text == "\uf058")
+                if (label.Text == FontAwesome.FontAwesomeIcons.CheckCircle)
                 {
                     if (await DisplayAlert(EvraLor.Resources.AppResources.Confirmation, EvraLor.Resources.AppResources.DoYouWantToReDownloadThis, EvraLor.Resources.AppResources.Yes, EvraLor.Resources.AppResources.No))
                     {
@@ -241,7 +241,7 @@ namespace EvraLor.Views
                         label.TextColor = Color.Accent;
                     }
                 }
-                if (isValid || label.Text == "\uf019")
+                if (isValid || label.Text == FontAwesome.FontAwesomeIcons.Download)
                 {
                     if (Settings.IsTrialOver == true && Settings.CountDownload == 10)
                     {
