@@ -18,8 +18,8 @@ namespace EvraLor.ViewModels
         private string videoSongURL;
         private string songURL;
         private string coverURL;
-        private string isVisibileMusic;
-        private string isVisibileVideo;
+        private string isVisibleMusic;
+        private string isVisibleVideo;
         private string mediaHeightRequest;
         private string coverHeightRequest;
         private string videoHeightRequest;
@@ -39,8 +39,8 @@ namespace EvraLor.ViewModels
         public string VideoSongURL { get => videoSongURL; set => videoSongURL = value; }
         public string SongURL { get => songURL; set => songURL = value; }
         public string CoverURL { get => coverURL; set => coverURL = value; }
-        public string IsVisibleMusic { get => isVisibileMusic; set => isVisibileMusic = value; }
-        public string IsVisibleVideo { get => isVisibileVideo; set => isVisibileVideo = value; }
+        public string IsVisibleMusic { get => isVisibleMusic; set => isVisibleMusic = value; }
+        public string IsVisibleVideo { get => isVisibleVideo; set => isVisibleVideo = value; }
         public string MediaHeightRequest { get => mediaHeightRequest; set => mediaHeightRequest = value; }
         public string CoverHeightRequest { get => coverHeightRequest; set => coverHeightRequest = value; }
         public string VideoHeightRequest { get => videoHeightRequest; set => videoHeightRequest = value; }
@@ -63,7 +63,6 @@ namespace EvraLor.ViewModels
             Title = item.Title;
             Item = item;
 
-            string webUrl = String.Format("https://www.smule.com{0}", Item.WebUrl);
             SongURL = dataStore.GetValidSongURL(item.PerformanceKey, item.WebUrl);
 
             if (SongURL.EndsWith(".mp4") ||
