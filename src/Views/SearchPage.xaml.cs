@@ -99,11 +99,9 @@ namespace EvraLor.Views
                         req.AllowAutoRedirect = false;
                         using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
                         {
-                            string token = response.Headers["Location"].ToString();
+                            string location = response.Headers["Location"].ToString();
 
-                            string[] parameters = token.Split(new[] { "?" }, StringSplitOptions.None);
-
-                            DataStore dataStore = new DataStore();
+                            string[] parameters = location.Split(new[] { "?" }, StringSplitOptions.None);
 
                             if (parameters.Length > 0)
                             {
@@ -123,8 +121,6 @@ namespace EvraLor.Views
                 else
                 if (searchText.StartsWith("https://www.smule.com/"))
                 {
-                    DataStore dataStore = new DataStore();
-
                     var recording = await dataStore.GetRecording(searchText);
                     List<RecordingList> recordingList = new List<RecordingList>();
                     recordingList.Add(recording);
@@ -207,11 +203,11 @@ namespace EvraLor.Views
         async void PlaySong(string performanceKey, string webUrl)
         {
             await PopupNavigation.Instance.PushAsync(new LoadingPopupPage());
-            string downloadedSongFile = dataStore.GetValidSongURL(performanceKey, webUrl);
-            if (!string.IsNullOrEmpty(downloadedSongFile))
+            string songURL = dataStore.GetValidSongURL(performanceKey, webUrl);
+            if (!string.IsNullOrEmpty(songURL))
             {
                 App.gCurrentWebUrl = webUrl;
-                await CrossMediaManager.Current.Play(downloadedSongFile);
+                await CrossMediaManager.Current.Play(songURL);
                 await PopupNavigation.Instance.PopAsync(true);
             }
             else
@@ -253,10 +249,9 @@ namespace EvraLor.Views
                     {
                         label.Text = "\uf244";
                     });
-                    var task = Task.Run<string>(() => {
+                    string result = await Task.Run<string>(() => {
                         return dataStore.Download_Clicked(label, performanceKey, webUrl, "");
                     });
-                    string result = await task;
                     if (!string.IsNullOrEmpty(result))
                     {
                         if (result == EvraLor.Resources.AppResources.PlaySongFromSmule)
