@@ -136,7 +136,6 @@ namespace EvraLor
         {
             await Task.Yield();
             byte[] retval = null;
-            var retVal1 = string.Empty;
             try
             {
                 MemoryStream memStreamInput = new MemoryStream(data);
@@ -375,7 +374,6 @@ namespace EvraLor
         public async Task<byte[]> DownloadFileInternal(string url, string fileName)
         {
             byte[] data = null;
-            string strResult = string.Empty;
             string outputPath = downloader.GetOutputPath(fileName);
             bool isConvert = false;
             var ext1 = Path.GetExtension(url).ToLower();
@@ -428,13 +426,11 @@ namespace EvraLor
         async Task<byte[]> DownloadFile(string url, string fileName)
         {
             byte[] data = null;
-            string strResult = string.Empty;
             try
             {
                 using (HttpResponseMessage response = httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).Result)
                 {
                     response.EnsureSuccessStatusCode();
-                    var contentLength = response.Content.Headers.ContentLength;
 
                     using (var filestream = await response.Content.ReadAsStreamAsync())
                     {
@@ -443,7 +439,7 @@ namespace EvraLor
                         using (MemoryStream ms = new MemoryStream())
                         {
                             int read;
-                            while ((read = await filestream.ReadAsync(buffer, 0, (int)buffer.Length)) > 0)
+                            while ((read = await filestream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                             {
                                 totalRead += read;
                                 ms.Write(buffer, 0, read);
@@ -1140,7 +1136,6 @@ namespace EvraLor
                 convertData.URL = url;
                 convertData.FileName = fileName;
                 string json = JsonConvert.SerializeObject(convertData);
-                string strResult = string.Empty;
                 HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest.Create("https://backend.example/api/ConvertToMp3Function?code=YOUR_FUNCTION_KEY");
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json";
