@@ -14,10 +14,10 @@ namespace EvraLor.ViewModels
         public MasterViewModel()
         {
             var dataStore = new DataStore();
-            MainSmuleID = Helpers.Settings.MainSmuleID.ToString();
+            MainSmuleID = Helpers.Settings.MainSmuleID;
             // Task.Run keeps the async load off the calling thread's context, and .Result blocks
             // the constructor until the profile has loaded.
-            ProfileItem = System.Threading.Tasks.Task.Run(() =>  dataStore.GetProfileItemAsync(Helpers.Settings.MainSmuleID.ToString())).Result;
+            ProfileItem = System.Threading.Tasks.Task.Run(() =>  dataStore.GetProfileItemAsync(Helpers.Settings.MainSmuleID)).Result;
         }
 
         public System.Windows.Input.ICommand NavigationCommand
